@@ -27,7 +27,7 @@ namespace RfidStation
         /// Values longer than 2047 characters are cut off, and an empty stored value returns def
         /// just like a missing key.
         /// </summary>
-        public string Read(string key, string section, string def)
+        public string Read(string key, string section, string def = "")
         {
             var retVal = new StringBuilder(MaxValueLength);
             GetPrivateProfileString(section ?? _exe, key, "", retVal, MaxValueLength, _path);

@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows.Media;
-using RfidStation.Resources;
 using RfidStation.Resources.Enums;
 using RfidStation.Utils;
 using RfidStation.Utils.Enums;
-using Readers = RfidStation.Resources.Readers;
+using Readers = RfidStation.Readers;
 
 namespace RfidStation
 {

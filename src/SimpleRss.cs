@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel.Syndication;
+using System.Xml;
 
-namespace RfidStation
+namespace SimpleRss
 {
-    /// <summary>
-    /// Получение данных с сервера через RSS поток
-    /// </summary>
-    public class SimpleRss 
-    {
         public class RssItem
         {
             public string Title { get; set; }
@@ -24,6 +20,12 @@ namespace RfidStation
                 Link = l;
             }
         }
+
+    /// <summary>
+    /// Получение данных с сервера через RSS поток
+    /// </summary>
+    public class SimpleRss 
+    {
         private readonly string _urlsString;
         public SimpleRss(string urls)
         {
@@ -61,6 +63,16 @@ namespace RfidStation
             }
 
             return list.OrderByDescending(x => x.DateCreated).ToList();
+        }
+    }
+
+    /// <summary>
+    /// Чтение ленты по адресу для SyndicationFeed.Load
+    /// </summary>
+    public class MyXmlReader : XmlTextReader
+    {
+        public MyXmlReader(string url) : base(url)
+        {
         }
     }
 }

@@ -1,4 +1,3 @@
-using RfidStation.ApplyCard;
 using RfidStation.Resources.Enums;
 using System;
 using System.Collections.Generic;
@@ -136,7 +135,7 @@ namespace RfidStation
                 }
                 else
                 {
-                    rtn = Params.CardReaderMode == CardReaderMode.UsePort ? (Canvas)Application.Current.Resources["InsertCard"] : (Canvas)Application.Current.Resources["ApplyCardCardreader"];
+                    rtn = Params.CardReaderMode == Readers.CardReaderModes.InsertCard ? (Canvas)Application.Current.Resources["InsertCard"] : (Canvas)Application.Current.Resources["ApplyCardCardreader"];
                 }
             }
             catch

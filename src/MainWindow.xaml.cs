@@ -19,7 +19,6 @@ namespace RfidStation
     using System.Windows.Media.Imaging;
     using System.Windows.Threading;
 
-    using Globalization;
 
     using BriviRix;
 
@@ -32,11 +31,8 @@ namespace RfidStation
     using SmartShelf;
     using SmartShelf.Core.Shelf;
     using SmartShelf.Core.Shelf.Db;
-    using SmartShelf.Core.Shelf.Interrogate;
 
-    using AvAbis;
 
-    using RfidStation.BookLocation;
     using RfidStation.Pages;
     using RfidStation.Utils;
     using RfidStation.Utils.Enums;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using PrinterCheck;
 using RfidStation.Utils.Enums;
 using RfidStation.Utils.Rfid;
 using BriviRix;

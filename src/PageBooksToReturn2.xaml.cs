@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using PrinterCheck;
 using RfidStation.Utils.Enums;
 using RfidStation.Utils.Rfid;
 
@@ -63,7 +62,7 @@ namespace RfidStation
             btnReceipt.IsEnabled = false;
             // Without user choice, the receipt button is hidden and OK is centred across the
             // middle three columns at a third of the screen width.
-            if (Params.PrinterMode != PrinterMode.UserChoise)
+            if (Params.PrinterMode != PrinterCheck.PrinterMode.UserChoise)
             {
                 btnReceipt.Visibility = Visibility.Collapsed;
                 Grid.SetColumn(btnOk, 1);
@@ -165,7 +164,7 @@ namespace RfidStation
             parent.UpdateUserSession();
             parent.SetColor(LightColors.Blue);
             // In Yes mode the receipt is printed automatically before leaving.
-            if (Params.PrinterMode == PrinterMode.Yes)
+            if (Params.PrinterMode == PrinterCheck.PrinterMode.Yes)
             {
                 BtnReceipt_Click(this, null);
             }

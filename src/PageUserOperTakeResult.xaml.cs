@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using PrinterCheck;
 using RfidStation.Utils.Enums;
 using RfidStation.Utils.Rfid;
 using BriviRix;
@@ -30,7 +29,7 @@ namespace RfidStation
                 btnShare.Visibility = Visibility.Collapsed;
             }
 
-            if (Params.PrinterMode != PrinterMode.UserChoise)
+            if (Params.PrinterMode != PrinterCheck.PrinterMode.UserChoise)
             {
                 btnReceipt.Visibility = Visibility.Collapsed;
             }
@@ -38,7 +37,7 @@ namespace RfidStation
             // Buttons sit in columns 1 to 3 of five. With no optional button, OK moves to the
             // centre. With only Share, Share moves to column 1 so the pair stays symmetric.
             int colCount = 0;
-            if (Params.PrinterMode == PrinterMode.UserChoise) ++colCount;
+            if (Params.PrinterMode == PrinterCheck.PrinterMode.UserChoise) ++colCount;
             if (Params.AllowShare) ++colCount;
 
             switch (colCount)
@@ -90,7 +89,7 @@ namespace RfidStation
 #endregion
 
             // In Yes mode the receipt is printed automatically before leaving.
-            if (Params.PrinterMode == PrinterMode.Yes)
+            if (Params.PrinterMode == PrinterCheck.PrinterMode.Yes)
             {
                 BtnReceipt_Click(this, null);
             }

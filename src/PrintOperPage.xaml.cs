@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using RfidStation.Properties;
 using RfidStation.Utils;
 using RfidStation.Utils.Enums;
 using System.Text;

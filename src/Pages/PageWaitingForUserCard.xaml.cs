@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using RfidStation.AdditionalWindows;
-using RfidStation.Readers;
+using static RfidStation.Readers;
 
 namespace RfidStation.Pages
 {

@@ -1,4 +1,3 @@
-using SmartShelf.Core.Card;
 using System;
 using System.Collections.Generic;
 using System.Linq;

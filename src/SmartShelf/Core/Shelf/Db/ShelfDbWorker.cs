@@ -164,7 +164,7 @@ namespace SmartShelf.Core.Shelf.Db
 				return;
 
 			dbCommand.Tag=store.SetInfo(dbCommand.Tag.SN, docInfo.Title);
-			dataToDbSender.DbCommands.Push(new SqlDbCommand(SqlDbCommands.BookIn, dbCommand.Tag.DM, dbCommand.Tag.Name, dbCommand.Tag.CountTakes, true));
+			dataToDbSender.DbCommands.Push(new SqlDbCommand(SqlDbCommands.ReturnEvent, dbCommand.Tag.DM, dbCommand.Tag.Name, dbCommand.Tag.CountTakes, true));
 			// Only items in catalogue state "04" are queued for an anti-theft write on the RFID
 			// thread.
 			if (docInfo.State == "04")

@@ -113,7 +113,7 @@ namespace SmartShelf.Core.Shelf.Rfid
 				// This runs before the loop, which then calls SetReaded for each tag seen in this
 				// inventory.
 				foreach (var el in store.SetNotReaded())
-					dataToDbSender.DbCommands.Push(new SqlDbCommand(SqlDbCommands.BookOut, el.DM, "", 0, false));
+					dataToDbSender.DbCommands.Push(new SqlDbCommand(SqlDbCommands.ResetTakesCounter, el.DM, "", 0, false));
 				foreach (var sn in sns)
 				{
 					var snInfoEl = store.AddSn(sn.Key, sn.Value);
@@ -132,7 +132,7 @@ namespace SmartShelf.Core.Shelf.Rfid
 					if (el.DM != null && el.DM.Length > 0 && !bookOut.ContainsKey(el.DM))
 					{
 						BookOutEvent(el);
-						dataToDbSender.DbCommands.Push(new SqlDbCommand(SqlDbCommands.BookOut, el.DM, el.Name, el.CountTakes, true));
+						dataToDbSender.DbCommands.Push(new SqlDbCommand(SqlDbCommands.GiveEvent, el.DM, el.Name, el.CountTakes, true));
 					}
 				return snsToGetDms;
 			}

@@ -1,5 +1,4 @@
 using RfidStation.Utils.AsyncData;
-using Schedule.Model.Card;
 using System;
 using System.Data.SqlClient;
 using System.Linq;

@@ -74,7 +74,7 @@ namespace RfidStation
                 CardReader = Params.UseCardReader ? new Reader(2) : Reader;
                 // Must run after LoadLangDictionaries, because the language key is upper-cased and
                 // looked up in _langResources. A missing key is swallowed and adds nothing.
-                ApplyStyle("Ru", "FontNormal");
+                ApplyStyle("Ru", "Normal");
                 // Runs after ApplyStyle so the canvas resources are looked up in the fully merged
                 // dictionaries. The result may be null.
                 WaitCanvas = LoadCanvas(Params.UseCardReader);

@@ -58,70 +58,70 @@ namespace RfidStation
         /// </summary>
         public static ImageSource ImgIrbisOk =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/ирбис.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/ирбис.png"));
 
         /// <summary>
         /// Иконка Абис не работает
         /// </summary>
         public static ImageSource ImgIrbisBad =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/ирбис1.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/ирбис1.png"));
 
         /// <summary>
         /// Иконка Ридер работает
         /// </summary>
         public static ImageSource ImgRfidOk =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/полка.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/полка.png"));
 
         /// <summary>
         /// Иконка Ридер не работает
         /// </summary>
         public static ImageSource ImgRfidBad =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/полка1.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/полка1.png"));
 
         /// <summary>
         /// Иконка Ридер карты работает
         /// </summary>
         public static ImageSource ImgCardOk =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/карта.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/карта.png"));
 
         /// <summary>
         /// Иконка Ридер Карты не работает
         /// </summary>
         public static ImageSource ImgCardBad =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/карта1.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/карта1.png"));
 
         /// <summary>
         /// Иконка Принтер работает
         /// </summary>
         public static ImageSource ImgPrinterOk =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/принтер.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/принтер.png"));
 
         /// <summary>
         /// Иконка Принтер не работает
         /// </summary>
         public static ImageSource ImgPrinterBad =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/принтер1.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/принтер1.png"));
 
         /// <summary>
         /// Иконка БД работает
         /// </summary>
         public static ImageSource ImgDbOk =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/сервер.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/сервер.png"));
 
         /// <summary>
         /// Иконка БД не работает
         /// </summary>
         public static ImageSource ImgDbBad =
             BitmapFrame.Create(
-                new Uri("pack://application:,,,/JalsaVan;component/Resources/Statuses/сервер1.png"));
+                new Uri("pack://application:,,,/RfidStation;component/Resources/Statuses/сервер1.png"));
         #endregion
 
         private readonly Thread _newsUpdater;
@@ -371,7 +371,7 @@ namespace RfidStation
 
             // Contact mode starts on the contactless waiting page. All other modes start on the
             // main page.
-            this.frame.Content = Params.WorkMode != WorkMode.Contact ? (object)MainPage : new WaitBookContactless(this);
+            this.frame.Content = Params.WorkMode != WorkMode.Contactless ? (object)MainPage : new WaitBookContactless(this);
 
             this.BannersWorker = new RfidStation.Utils.BannersWorker(Params.IdDataSource, this.BannersUpdated, TimeSpan.FromSeconds(30));
 
@@ -820,7 +820,7 @@ namespace RfidStation
                 PrinterCheck.PrinterState printerState = PrinterCheck.Status;
                 if (printerState != PrinterCheck.PrinterState.Ok)
                 {
-                    TelriRiaDb.SaveErrorEvent(printerState == PrinterCheck.PrinterState.OutOfPaper ? ErrorEvents.OutOfPaper : ErrorEvents.PrinterError, EnumHelper.GetDescription(printerState));
+                    TelriRiaDb.SaveErrorEvent(printerState == PrinterCheck.PrinterState.OutOfPaper ? ErrorEvents.PrinterPageError : ErrorEvents.PrinterError, EnumHelper.GetDescription(printerState));
                 }
 
                 if (!this._isRfidOk)
@@ -842,7 +842,7 @@ namespace RfidStation
         {
             // Expiry is ignored in apply mode and in contact mode, where sessions end by other
             // means.
-            if (Params.CardReaderMode == Readers.CardReaderModes.ApplyCard || Params.WorkMode == WorkMode.Contact)
+            if (Params.CardReaderMode == Readers.CardReaderModes.ApplyCard || Params.WorkMode == WorkMode.Contactless)
             {
                 return;
             }
@@ -927,7 +927,7 @@ namespace RfidStation
                 {
                     // Only tags without card data, or tagged NotLibCard, are tried. The loop stops
                     // at the first one that opens a session.
-                    if (item.Value == null || item.Value.CardType == IdCardType.NotLibCard)
+                    if (item.Value == null || item.Value.CardType == DmCardType.UserCard)
                     {
                         tagText = item.Value == null ? item.Key : item.Value.PrimaryId;
                         if (Params.InverseUserCode)
@@ -1283,13 +1283,13 @@ namespace RfidStation
             switch (((Control)sender).TabIndex)
             {
                 case 0:
-                    App.ApplyStyle("", "SmallFont");
+                    App.ApplyStyle("", "Small");
                     break;
                 case 1:
-                    App.ApplyStyle("", "FontNormal");
+                    App.ApplyStyle("", "Normal");
                     break;
                 case 2:
-                    App.ApplyStyle("", "BigFont");
+                    App.ApplyStyle("", "Big");
                     break;
             }
 
@@ -1404,7 +1404,7 @@ namespace RfidStation
         {
             this.brdSplash.Visibility = Visibility.Visible;
             Window win;
-            if (this.CurrentLang == Languages.Rus)
+            if (this.CurrentLang == Languages.Ru)
             {
                 win = new WindowHelp();
             }

@@ -147,14 +147,14 @@ namespace RfidStation
                 }
 
                 var rights = GetBookRights(el);
-                // A book whose owner may not return it is marked Absent, which keeps it out of the
+                // A book whose owner may not return it is marked None, which keeps it out of the
                 // return and fine checks, since those look only at CheckOut. In offline mode the
                 // tag state is replaced.
                 var book = new Book
                 {
                     BookName = el.Name,
                     BookId = el.Id,
-                    Status = rights ? (MainWindow.NotAbisConnect && Params.WorkIfNotAbisConnection ? BookState.IssueToCustomer : el.State) : BookState.Absent,
+                    Status = rights ? (MainWindow.NotAbisConnect && Params.WorkIfNotAbisConnection ? BookState.CheckOut : el.State) : BookState.None,
                     DateReturn = el.DateReturn,
                     InvNumber = el.InvNumber,
                     Owner = el.Owner,

@@ -166,7 +166,7 @@ namespace RfidStation
             foreach (var book in renewBooks)
             {
                 var info =
-                    new TagInfo(book.BookId, book.BookId)
+                    new TagInfo(book.BookId, book.BookId, true)
                     {
                         sn = book.BookId,
                         dm = book.BookId,

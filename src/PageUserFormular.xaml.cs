@@ -322,14 +322,14 @@ namespace RfidStation
                     if (_userBooks != null && _userBooks.Count > 0)
                     {
                         new PrintMyBooksPage(_userBooks, App.CurrentUser.UserName, App.CurrentUser.Id, false, parent);
-                        MainWindow.TelriRiaDb.SaveStat(StatEvents.VisitorPrint, App.CurrentUser.Id);
+                        MainWindow.TelriRiaDb.SaveStat(StatEvents.VisitorPrint, App.CurrentUser.Id, 0);
                     }
                     break;
                 case 1:
                     if (_orderBooks != null && _orderBooks.Count > 0)
                     {
                         new PrintMyBooksPage(_orderBooks, App.CurrentUser.UserName, App.CurrentUser.Id, true, parent);
-                        MainWindow.TelriRiaDb.SaveStat(StatEvents.VisitorPrint, App.CurrentUser.Id);
+                        MainWindow.TelriRiaDb.SaveStat(StatEvents.VisitorPrint, App.CurrentUser.Id, 0);
                     }
                     break;
             }

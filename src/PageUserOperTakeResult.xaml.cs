@@ -207,7 +207,7 @@ namespace RfidStation
         private void BtnReceipt_Click(object sender, RoutedEventArgs e)
         {
             parent.UpdateUserSession();
-            var wndPrint = new PrintOperPage(books, App.CurrentUser.UserName, App.CurrentUser.Id, parent);
+            var wndPrint = new PrintOperPage(books, App.CurrentUser.UserName, App.CurrentUser.Id, parent, false);
         }
 
         private void BtnShare_Click(object sender, RoutedEventArgs e)

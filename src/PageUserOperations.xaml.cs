@@ -138,7 +138,7 @@ namespace RfidStation
 
 			// Nothing happens unless at least one item can be processed: on the shelf when
 			// borrowing, or checked out when returning.
-			if ((!books.Any(b => b.Status == BookState.Shelf && operationType == Operations.Take
+			if ((!books.Any(b => b.Status == BookState.Available && operationType == Operations.Take
 			  || b.Status == BookState.CheckOut && operationType == Operations.Return)))
 				return;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Controls;
 using RfidStation.Utils;
+using RfidStation.Utils.Enums;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
@@ -140,8 +141,8 @@ namespace RfidStation
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Only Ok enables the buttons; every other result disables them. The value must be an
-            // Enums.OperResults, because the cast does not accept null.
-            if ((Enums.OperResults)value == Enums.OperResults.Ok)
+            // OperResults, because the cast does not accept null.
+            if ((OperResults)value == OperResults.Ok)
                 return true;
             else
                 return false;
@@ -152,9 +153,9 @@ namespace RfidStation
             // IsEnabled binds one-way by default, so this is not reached from CreateCellElement. A
             // false value always maps back to Error.
             if ((bool)value == true)
-                return Enums.OperResults.Ok;
+                return OperResults.Ok;
             else
-                return Enums.OperResults.Error;
+                return OperResults.Error;
         }
 
     }

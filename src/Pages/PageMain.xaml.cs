@@ -296,7 +296,7 @@ namespace RfidStation.Pages
             {
                 // окно интерактива
                 btnInteractive.IsEnabled = false;
-                WindowInteractive win = new WindowInteractive();
+                WindowRss win = new WindowRss();
 
                 // просто грузится главная страница указанная в интерактив-параметрах
                 // по ссылкам перейти нельзя

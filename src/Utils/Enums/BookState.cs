@@ -10,6 +10,8 @@ namespace RfidStation.Utils.Enums
         OnShelf  = 9,
         None = -1,
         UnknownBook = 2,
-        Load = 3
+        Load = 3,
+        Fond = 4,
+        Reserved = 5
     }
 }

@@ -364,7 +364,7 @@ namespace RfidStation.Utils.Rfid
                 res = false;
             }
 
-            dbCommand.Tag.result = res ? OperResults.OK : OperResults.NOK;
+            dbCommand.Tag.result = res ? OperResults.Ok : OperResults.Error;
             // dateReturn takes the requested date for NOK as well as OK.
             dbCommand.Tag.dateReturn = dbCommand.Tag.dateRenew;
             dbCommand.Tag.Message = message;
@@ -431,7 +431,7 @@ namespace RfidStation.Utils.Rfid
                     dbCommand.Tag.place = res.Location;
                     // Here any state other than "03" shows as CheckOut. In the path below only
                     // "04" does, and other states stay None.
-                    dbCommand.Tag.state = res.State == "03" ? BookState.OnPlace : BookState.CheckOut;
+                    dbCommand.Tag.state = res.State == "03" ? BookState.Available : BookState.CheckOut;
                     dbCommand.Tag.DocType = res.DocType;
                     dbCommand.Tag.Owner = res.Owner;
 
@@ -461,7 +461,7 @@ namespace RfidStation.Utils.Rfid
                     switch (res.State)
                     {
                         case "03":
-                            st = dbCommand.Tag.IsDm2Type ? BookState.Fond : BookState.OnPlace;
+                            st = dbCommand.Tag.IsDm2Type ? BookState.Fond : BookState.Available;
                             break;
                         case "04":
                             st = BookState.CheckOut;

@@ -276,8 +276,8 @@ namespace RfidStation.Utils.Rfid
             lock (tags)
             {
                 var tag = tags[id];
-                tag.result = isOk ? OperResults.Ok : OperResults.Bad;
-                tag.state = isOk ? BookState.ReturnGood : BookState.ReturnBad;
+                tag.result = isOk ? OperResults.Ok : OperResults.Error;
+                tag.state = isOk ? BookState.Available : BookState.CheckOut;
                 tags[id] = tag;
                 return tag;
             }
@@ -288,8 +288,8 @@ namespace RfidStation.Utils.Rfid
             lock (tags)
             {
                 var tag = tags[id];
-                tag.result = isOk ? OperResults.Ok : OperResults.Bad;
-                tag.state = isOk ? BookState.TakeGood : BookState.TakeBad;
+                tag.result = isOk ? OperResults.Ok : OperResults.Error;
+                tag.state = isOk ? BookState.CheckOut : BookState.Available;
                 tags[id] = tag;
                 return tag;
             }

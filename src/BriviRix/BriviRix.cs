@@ -1,8 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using IntegratedAdministrativeSystem;
-using IrbisADMWebSerice;
 using ManagedClient;
 using ManagedClient.Readers;
 using RfidStation.Utils.SIP2;
@@ -71,5 +69,15 @@ namespace BriviRix
 		public bool AllowReturn { get; set; }
 		public string TakeError { get; set; }
 		public string ReturnError { get; set; }
+	}
+	/// <summary>
+	/// Irbis fills only the parts the library system's settings configure; the rest stays allowed.
+	/// </summary>
+	public class UserDebt
+	{
+		public bool CanTake { get; set; } = true;
+		public bool CanReturn { get; set; } = true;
+		public string TakeMsg { get; set; } = "";
+		public string ReturnMsg { get; set; } = "";
 	}
 }

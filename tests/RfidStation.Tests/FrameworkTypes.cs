@@ -48,6 +48,13 @@ namespace System.Windows.Threading
     }
 }
 
+namespace System.ServiceModel.Channels
+{
+    public abstract class Binding
+    {
+    }
+}
+
 namespace System.Printing
 {
     [Flags]

@@ -88,6 +88,16 @@ namespace RfidStation
                 }
                 MessageBox.Show("Ошибка приложения: " + s);
             }
+
+            // Проверка лицензии и оборудования до открытия главного окна; без нее станция закрывается
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            if (new WindowStart().ShowDialog() != true)
+            {
+                Environment.Exit(0);
+            }
+            // Главным окном станет MainWindow из StartupUri, а не закрытое окно проверки
+            MainWindow = null;
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
         }
 
         public static void TakesCountLoad()

@@ -34,6 +34,7 @@ namespace RfidStation
 
 
     using RfidStation.Pages;
+    using RfidStation.Resources.Enums;
     using RfidStation.Utils;
     using RfidStation.Utils.Enums;
     using RfidStation.Utils.Mail;
@@ -449,8 +450,8 @@ namespace RfidStation
                 {
                     try
                     {
-                        var rss = new SimpleRss.SimpleRss(Params.RssUrl);
-                        List<SimpleRss.RssItem> loadedNewsList = rss.GetData();
+                        var rss = new global::SimpleRss.SimpleRss(Params.RssUrl);
+                        List<global::SimpleRss.RssItem> loadedNewsList = rss.GetData();
                         // A result that arrives after the feed is hidden is discarded. The next
                         // pass then sleeps, because the flag is still set.
                         if (this._stopRssLoad)
@@ -927,7 +928,7 @@ namespace RfidStation
                 {
                     // Only tags without card data, or tagged NotLibCard, are tried. The loop stops
                     // at the first one that opens a session.
-                    if (item.Value == null || item.Value.CardType == DmCardType.UserCard)
+                    if (item.Value == null || item.Value.CardType == RfidStation.Utils.Rfid.DmCardType.UserCard)
                     {
                         tagText = item.Value == null ? item.Key : item.Value.PrimaryId;
                         if (Params.InverseUserCode)

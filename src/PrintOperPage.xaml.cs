@@ -88,7 +88,7 @@ namespace RfidStation
             txtDate.Text = string.Format("{0}: {1}", Application.Current.Resources["Date"]??"Дата", DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
             txtOperation.Text = isRenew ? (string)Application.Current.Resources["Renewal"] ?? "Продление" : (isReturn ? (string)Application.Current.Resources["Return"]:(string)Application.Current.Resources["Take"]);
             // With a printer status other than Ok, the receipt is built but not printed.
-            if (PrinterCheck.Status != eStatus.Ok) return;
+            if (PrinterCheck.Status != PrinterCheck.PrinterState.Ok) return;
             try
             {
                 // The page is never shown on screen, so it is measured and arranged against the

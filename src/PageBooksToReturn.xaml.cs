@@ -188,7 +188,7 @@ namespace RfidStation
             var debt = GetDebt();
             if (debt > 0)
             {
-                var msg = debt > GlobalConfig.MaxFine ? GlobalConfig.UserMaxDebtMsg : GlobalConfig.UserDebtMsg;
+                var msg = debt >= GlobalConfig.MaxFine ? GlobalConfig.UserMaxDebtMsg : GlobalConfig.UserDebtMsg;
                 msg = msg.Replace("%sum%", debt.ToString());
                 var wnd = new ShareResult(true, false , msg);
                 wnd.Show();

@@ -195,6 +195,10 @@ namespace RfidStation
             if (_userBooks == null) return;
             for (int i = 0; i < _userBooks.Count; i++)
             {
+                if (_userBooks[i] == grdUserBooks.SelectedItem)
+                {
+                    _userBooks[i].IsChecked = !_userBooks[i].IsChecked;
+                }
             }
         }
 
@@ -398,7 +402,7 @@ namespace RfidStation
             try
             {
                 var body = Mail.CreateBody(GlobalConfig.BooksOnHandsEmailTemplate,
-                    _userBooks.ToList(),
+                    (tabsFormular.SelectedIndex == 1 ? _orderBooks : _userBooks).ToList(),
                     App.CurrentUser, 
                     title == "Книги на балансе" ? "Возврат" : "Заказ");
                 parent.MailHolder?.Add(new Mail(GlobalConfig.MailSubject, body, App.CurrentUser.EMail, title, App.CurrentUser.UserName));

@@ -149,7 +149,7 @@ namespace RfidStation
 
 				if (ff > 0)
 				{
-					string msg = (ff > GlobalConfig.MaxFine ? GlobalConfig.UserMaxDebtMsg : GlobalConfig.UserDebtMsg).Replace("%sum%", ff.ToString());
+					string msg = (ff >= GlobalConfig.MaxFine ? GlobalConfig.UserMaxDebtMsg : GlobalConfig.UserDebtMsg).Replace("%sum%", ff.ToString());
 					new ShareResult(true, false, msg).Show();
 
 					// The return is blocked only when every checked-out item is at least one day

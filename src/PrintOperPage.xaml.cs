@@ -150,10 +150,10 @@ namespace RfidStation
                 // A due date is printed only for successful items, and plain returns get none.
                 if (result == OperResults.Ok)
                 {
-                    if (!_isReturn) //выдача
-                        s += Environment.NewLine + ((string) Application.Current.Resources["ReturnBefore"]) +": "+DateTime.Now.AddDays(Params.DateReturnCount).ToString("dd.MM.yyyy");
-                    else if(_isRenew) //продление
+                    if (_isRenew) //продление
                         s += Environment.NewLine + ((string) Application.Current.Resources["ReturnBefore"]) +": "+DateTime.Now.AddDays(Params.DateRenewCount).ToString("dd.MM.yyyy");
+                    else if (!_isReturn) //выдача
+                        s += Environment.NewLine + ((string) Application.Current.Resources["ReturnBefore"]) +": "+DateTime.Now.AddDays(Params.DateReturnCount).ToString("dd.MM.yyyy");
                 }
                 tb.Text = s;
                 gr.Children.Add(tb);

@@ -19,7 +19,24 @@ namespace RfidStation.Utils.Rfid
         private bool powerWasLoaded;
         private bool isPowerUsed;
 
-        public bool IsConnected() => false;
+        /// <summary>
+        /// Asks the native library whether this reader answers.
+        /// </summary>
+        public bool IsConnected()
+        {
+            try
+            {
+                int stateOk = 0;
+                lock (App.ReaderLocker)
+                {
+                    return Readers.IsReaderOnline(ref stateOk, _readerNo) == 1;
+                }
+            }
+            catch
+            {
+                return false;
+            }
+        }
 
         public Reader(int readerNo) => _readerNo = readerNo;
 

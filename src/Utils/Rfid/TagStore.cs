@@ -313,8 +313,7 @@ namespace RfidStation.Utils.Rfid
         }
         
         /// <summary>
-        /// New tags start in Load state, so a tag counts as one to take until SetInfo sets another
-        /// state.
+        /// A tag counts as one to take once SetInfo has found the book available.
         /// </summary>
         public TagInfo[] GetTagsToTake()
         {
@@ -323,7 +322,7 @@ namespace RfidStation.Utils.Rfid
             {
                 foreach (var id in tags.Keys)
                 {
-                    if (tags[id].State == BookState.Load)
+                    if (tags[id].State == BookState.Available)
                     {
                         var ti = tags[id];
                         result.Add(ti);

@@ -92,10 +92,21 @@ namespace RfidStation
 
 		private void Button_Click_1(object sender, RoutedEventArgs e)
 		{
-			
+			if (Params.UseIE)
+			{
+				// 0x0100 is WM_KEYDOWN with virtual key 8 (Backspace), as on the letters pages.
+				SendMessage(_hwndBrowser, 0x0100, 8, null);
+			}
 		}
 
-		private void btnEnter_Click_1(object sender, RoutedEventArgs e) {}
+		private void btnEnter_Click_1(object sender, RoutedEventArgs e)
+		{
+			if (Params.UseIE)
+			{
+				// Enter is typed as WM_CHAR 13 (carriage return).
+				SendMessage(_hwndBrowser, 0x102, 13, null);
+			}
+		}
 
 		private void btnClose_Click_1(object sender, RoutedEventArgs e)
 		{

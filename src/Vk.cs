@@ -163,7 +163,7 @@ namespace RfidStation
 
         private void web_Navigating(object sender, NavigatingCancelEventArgs e)
         {
-
+            BrowserChangeAddress(_wndInternetExplorer, e.Uri.ToString());
         }
 
         private void wb_AddressChanged(object sender, EventArgs e)
@@ -174,7 +174,8 @@ namespace RfidStation
 
         private void WndAwesomiumClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-
+            // Any close, success or refusal, hides the splash on the parent.
+            Parent.brdSplash.Visibility = Visibility.Collapsed;
         }
     }
 }

@@ -30,12 +30,18 @@ namespace RfidStation
 
         private void BtnPreview_Click(object sender, RoutedEventArgs e)
         {
-
+            if (bookHelp.SelectedIndex > 0)
+            {
+                bookHelp.SelectedIndex--;
+            }
         }
 
         private void BtnNext_Click(object sender, RoutedEventArgs e)
         {
-
+            if (bookHelp.SelectedIndex < bookHelp.Items.Count - 1)
+            {
+                bookHelp.SelectedIndex++;
+            }
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)
@@ -45,52 +51,52 @@ namespace RfidStation
 
         private void TxtTake_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageTake;
         }
 
         private void TxtUserReturn_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageUserReturn;
         }
 
         private void TxtUserCabinet_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageUserCabinet;
         }
 
         private void TxtUserBooks_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageUserBooks;
         }
 
         private void TxtRenew_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageRenew;
         }
 
         private void TxtOrders_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageOrders;
         }
 
         private void TxtReturnWithoutAuth_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageReturnWithoutAuth;
         }
      
         private void TxtUserSettings_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageUserSettings;
         }
 
         private void BtnFirst_Click(object sender, RoutedEventArgs e)
         {
-
+            bookHelp.SelectedIndex = 0;
         }
 
         private void TxtRecommended_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-
+            bookHelp.SelectedItem = pageRecommended;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -49,6 +49,7 @@ namespace RfidStation
         {
             InitializeComponent();
             DataContext = this;
+            grdBooks.ItemsSource = books;
 
             parent = owner;
             users.Clear();

@@ -31,6 +31,7 @@ namespace RfidStation
             {
                 this.books = books;
             }
+            grdBooks.ItemsSource = this.books;
         }
 
 

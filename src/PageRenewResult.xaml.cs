@@ -27,6 +27,7 @@ namespace RfidStation
             parent = owner;
             renewBooks = books;
             _worker = worker;
+            grdBooks.ItemsSource = renewedBooks;
 
             // Handlers are attached here, before Page_Loaded starts the renewal, so no result is
             // missed. They are detached again in PageRenewResult_OnUnloaded.

@@ -41,6 +41,9 @@ namespace RfidStation
         {
             InitializeComponent();
             parent = owner;
+            grdUserBooks.ItemsSource = _userBooks;
+            grdOrderBooks.ItemsSource = _orderBooks;
+            grdRecommendedBooks.ItemsSource = _recommendBooks;
             _worker = new MainWorker(10, true);
             _worker.DbWorker.GetBookInfo += DbWorker_GetBookInfo;
             _worker.DbWorker.Complete += DbWorker_Complete;

@@ -29,6 +29,7 @@ namespace RfidStation
 			parent = owner;
 			this.isIgnoreOverdueBooks = isIgnoreOverdueBooks;
 			this.worker = worker;
+			grdBooks.ItemsSource = books;
 
 			this.Unloaded += PageUserOperReturnResult_Unloaded;
 		}

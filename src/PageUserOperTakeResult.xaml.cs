@@ -23,6 +23,7 @@ namespace RfidStation
             InitializeComponent();
             parent = owner;
             this.worker = worker;
+            grdBooks.ItemsSource = books;
 
             if (!Params.AllowShare)
             {

@@ -72,6 +72,7 @@ namespace RfidStation
 			InitializeComponent();
 			parent = owner;
 			operationType = operType;
+			grdBooks.ItemsSource = books;
 			this.Unloaded += PageUserOperations_Unloaded;
 			this.tmrTurnOnSounds.Tick += TmrTurnOnSounds_Tick;
 		}
@@ -217,6 +218,7 @@ namespace RfidStation
 			pnlErrorInfo.Visibility = Visibility.Collapsed;
 
 			lblShowUserName.Content = App.CurrentUser.UserName;
+			(operationType == Operations.Take ? colStatusReturn : colStatusTake).Visibility = Visibility.Collapsed;
 
 			switch (operationType)
 			{

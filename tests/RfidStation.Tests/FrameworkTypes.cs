@@ -3,9 +3,22 @@
 using System;
 using System.IO;
 
+namespace System.Windows
+{
+    public class Application
+    {
+        public static Application Current { get; } = new Application();
+        public System.Collections.Hashtable Resources { get; } = new System.Collections.Hashtable();
+    }
+}
+
 namespace System.Windows.Media
 {
     public struct Color
+    {
+    }
+
+    public abstract class ImageSource
     {
     }
 
@@ -17,6 +30,11 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
+    public class BitmapFrame : ImageSource
+    {
+        public static BitmapFrame Create(Uri uri) => new BitmapFrame();
+    }
+
     public enum BitmapCreateOptions { None, PreservePixelFormat }
 
     public enum BitmapCacheOption { Default, OnLoad }

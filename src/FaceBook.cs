@@ -89,6 +89,7 @@ namespace RfidStation
         /// </summary>
         public void GetAccessToken(WndShare wnds)
         {
+            _wndShares = wnds;
             // The login window opens only when Params.UseIE is set.
             if (Params.UseIE)
             {

@@ -211,6 +211,8 @@ namespace RfidStation
         /// </summary>
         private void TabsfFormular_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // Выбор строки в таблицах вкладок тоже доходит сюда; учитывается только смена вкладки
+            if (e.OriginalSource != tabsFormular) return;
             switch (tabsFormular.SelectedIndex)
             {
                 case 0:

@@ -126,10 +126,8 @@ namespace RfidStation.Pages
                 {
                     BookId = el.Id,
                     BookName = el.Name,
-                    Status = el.State,
                     OperationResult = el.Result,
-                    InvNumber = el.InvNumber,
-                    PlaceKeeping = el.Place
+                    InvNumber = el.InvNumber
                 });
             }));
         }

@@ -714,6 +714,7 @@ namespace RfidStation
                     }
                 }
                 imgIrbis.Source = ImgIrbisOk;
+                NotAbisConnect = false;
                 var page = this.frame.Content as PageMain;
                 if (page == null)
                 {
@@ -722,7 +723,6 @@ namespace RfidStation
 
                 page.btnUserCabinet.IsEnabled = true;
                 page.btnReturn.IsEnabled = true;
-                NotAbisConnect = false;
                 this.CloseUserSession();
             }
         }

@@ -126,7 +126,7 @@ namespace RfidStation
                     var body = Mail.CreateBody(GlobalConfig.EmailTemplate,
                         renewedBooks.Where(b => b.OperationResult == OperResults.Ok).ToList(),
                         App.CurrentUser, "Продление");
-                    parent.MailHolder.Add(new Mail(GlobalConfig.MailSubject, body, App.CurrentUser.EMail, "Продление", App.CurrentUser.UserName));
+                    parent.MailHolder?.Add(new Mail(GlobalConfig.MailSubject, body, App.CurrentUser.EMail, "Продление", App.CurrentUser.UserName));
                 }
             }
 

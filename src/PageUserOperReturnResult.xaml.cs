@@ -76,7 +76,7 @@ namespace RfidStation
 					var body = Mail.CreateBody(GlobalConfig.EmailTemplate,
 						books.Where(b => b.OperationResult == OperResults.Ok).ToList(), App.CurrentUser, "Возврат");
 
-					parent.MailHolder.Add(new Mail(GlobalConfig.MailSubject, body, App.CurrentUser.EMail, "Возврат", App.CurrentUser.UserName));
+					parent.MailHolder?.Add(new Mail(GlobalConfig.MailSubject, body, App.CurrentUser.EMail, "Возврат", App.CurrentUser.UserName));
 				}
 			}
 

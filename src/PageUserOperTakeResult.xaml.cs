@@ -84,7 +84,7 @@ namespace RfidStation
                 {
                     string body = Mail.CreateBody(GlobalConfig.EmailTemplate,
                         books.Where(b => b.OperationResult == OperResults.Ok).ToList(), App.CurrentUser , "Выдача");
-                    parent.MailHolder.Add(new Mail(GlobalConfig.MailSubject, body, App.CurrentUser.EMail, "Выдача", App.CurrentUser.UserName));
+                    parent.MailHolder?.Add(new Mail(GlobalConfig.MailSubject, body, App.CurrentUser.EMail, "Выдача", App.CurrentUser.UserName));
                 }
             }
 #endregion

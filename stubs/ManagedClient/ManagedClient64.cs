@@ -11,9 +11,10 @@
 //   #10: Ivanov
 //   #40: ^F******^AKN-1^H0001^E20240131
 //
-// Search terms "<prefix>=<value>" (whole value, any case): RI = field 30, H = 40^H, IN = 910^H,
-// I = 910^B. Sequential expressions: conditions V<tag>[^<code>]:'text' (contains, any case) and
-// V<tag>[^<code>] <> 'text' (differs), joined by "and"; V<tag> is all occurrences run together.
+// Search terms "<prefix>=<value>" (whole value, any case): RI = field 30, H = 40^H, IN = 910^H or
+// 910^B (a copy by barcode or inventory number), I = field 903 (the document code). Sequential
+// expressions: conditions V<tag>[^<code>]:'text' (contains, any case) and V<tag>[^<code>] <> 'text'
+// (differs), joined by "and"; V<tag> is all occurrences run together.
 // Formats: @brief gives "<200^A> / <700^A>" (the title alone without 700^A); any other gives "".
 using System;
 using System.Collections.Generic;
@@ -26,12 +27,12 @@ namespace ManagedClient
 {
     public class ManagedClient64
     {
-        private static readonly Dictionary<string, Tuple<string, char>> Terms = new Dictionary<string, Tuple<string, char>>
+        private static readonly Dictionary<string, Tuple<string, char>[]> Terms = new Dictionary<string, Tuple<string, char>[]>
         {
-            { "RI", Tuple.Create("30", '\0') },
-            { "H", Tuple.Create("40", 'H') },
-            { "IN", Tuple.Create("910", 'H') },
-            { "I", Tuple.Create("910", 'B') }
+            { "RI", new[] { Tuple.Create("30", '\0') } },
+            { "H", new[] { Tuple.Create("40", 'H') } },
+            { "IN", new[] { Tuple.Create("910", 'H'), Tuple.Create("910", 'B') } },
+            { "I", new[] { Tuple.Create("903", '\0') } }
         };
 
         private readonly Stack<string> _databases = new Stack<string>();
@@ -92,10 +93,10 @@ namespace ManagedClient
         public IrbisRecord[] SearchRead(string query)
         {
             var kv = query.Trim('"').Split(new[] { '=' }, 2);
-            Tuple<string, char> term;
+            Tuple<string, char>[] term;
             if (kv.Length < 2 || !Terms.TryGetValue(kv[0].ToUpperInvariant(), out term))
                 return new IrbisRecord[0];
-            return Read(_database).Where(r => Values(r, term.Item1, term.Item2)
+            return Read(_database).Where(r => term.SelectMany(t => Values(r, t.Item1, t.Item2))
                 .Any(v => string.Equals(v, kv[1], StringComparison.OrdinalIgnoreCase))).ToArray();
         }
 

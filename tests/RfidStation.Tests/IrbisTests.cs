@@ -149,13 +149,15 @@ namespace RfidStation.Tests
         }
 
         [Fact]
-        public void OrdersAndRecommendationsGiveCatalogueCodes()
+        public void SampleReaderOrdersAndRecommendationsAreTitledBooks()
         {
-            Write("RQST.txt", "#30: R1\n#903: KN-2\n\n#30: R2\n#903: KN-1\n");
+            foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "sample", "127.0.0.1_6666")))
+                File.Copy(file, Path.Combine(_data, Path.GetFileName(file)), true);
             var irbis = Open();
 
-            Assert.Equal(new[] { "KN-2" }, irbis.GetRequestedDocs("R1"));
-            Assert.Equal(new[] { "KN-1" }, irbis.GetRecomendedDocs("R1"));
+            Assert.Equal(new[] { "Стихотворения / Пушкин А. С." }, irbis.GetRequestedDocs("1001").Select(id => irbis.GetDocInfo(id).Title));
+            Assert.Equal(new[] { "Война и мир / Толстой Л. Н." }, irbis.GetRecomendedDocs("1001").Select(id => irbis.GetDocInfo(id).Title));
+            Assert.Equal("KN-1", irbis.GetDocInfo("INV-1").Cipher);
         }
     }
 }

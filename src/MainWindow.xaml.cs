@@ -1692,15 +1692,15 @@ namespace RfidStation
 
                     foreach (var tag in this.smartShelfWorker.Tagstore.GetTags())
                     {
-                        // Counters are merged into the history by DM, then the whole history is
-                        // written to App.TakesCountFileName.
+                        // Counters are merged into the history by the tag's SN, the key ShelfTagInfo
+                        // restores them by, then the whole history is written to App.TakesCountFileName.
                         if (App.TakesCountHistory?.Count(
-                                x => x.BookId == tag.DM) > 0)
+                                x => x.BookId == tag.SN) > 0)
                         {
                             var curBookTakesInfo =
                                 App.TakesCountHistory.FirstOrDefault(
                                     x =>
-                                        x.BookId == tag.DM);
+                                        x.BookId == tag.SN);
                             curBookTakesInfo.DateLastRead = tag.LastRead;
                             curBookTakesInfo.TakesCount = tag.CountTakes;
                         }
@@ -1708,7 +1708,7 @@ namespace RfidStation
                         {
                             App.TakesCountHistory.Add(new SmartShelf.TakesInfo
                             {
-                                BookId = tag.DM,
+                                BookId = tag.SN,
                                 TakesCount = tag.CountTakes,
                                 DateLastRead = tag.LastRead
                             });

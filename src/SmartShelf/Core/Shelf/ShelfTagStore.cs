@@ -125,11 +125,13 @@ namespace SmartShelf.Core.Shelf
         private readonly Dictionary<int, int[]> shelfsAntennas = new Dictionary<int, int[]>();
 
         /// <summary>
-        /// Antennas at indexes 0–2 map to shelf 1, 3–5 to shelf 2, 6–8 to shelf 3 and 9–11 to shelf
-        /// 4. Fewer than 12 entries throws IndexOutOfRangeException.
+        /// Slot i is the on/off flag of antenna i+1. Antennas 1–3 map to shelf 1, 4–6 to shelf 2, 7–9
+        /// to shelf 3 and 10–12 to shelf 4; an antenna switched off is on no shelf. Fewer than 12
+        /// entries throws IndexOutOfRangeException.
         /// </summary>
         public ShelfTagStore(int[] shelfsAnts)
         {
+            shelfsAnts = shelfsAnts.Select((flag, i) => flag == 1 ? i + 1 : 0).ToArray();
             shelfsAntennas[1] = new int[] { shelfsAnts[0], shelfsAnts[1], shelfsAnts[2] };
             shelfsAntennas[2] = new int[] { shelfsAnts[3], shelfsAnts[4], shelfsAnts[5] };
             shelfsAntennas[3] = new int[] { shelfsAnts[6], shelfsAnts[7], shelfsAnts[8] };

@@ -124,7 +124,8 @@ namespace SmartShelf.Core.Shelf.Rfid
 							snsToGetDms.Add(snInfoEl.SN);
 					}
 					else
-						if (store.Update(sn.Key, sn.Value))
+						// A book is back only after it was counted as taken off (BookOut).
+						if (store.Update(sn.Key, sn.Value) && bookOut.ContainsKey(snInfoEl.DM))
 							BookInEvent(snInfoEl);
 					store.SetReaded(sn.Key);
 				}

@@ -1128,10 +1128,12 @@ namespace RfidStation
                         }
                     }
 
+                    BriviRix.UserDebt debt = new BriviRix.UserDebt();
+                    var type = DbType.DbMain;
                     if (Params.UsePinCode)
                     {
                         //Окно с вводом пинкода, на выходе имена
-                        if (!this.ShowPinWindow(userId, out userName, out email, out category))
+                        if (!this.ShowPinWindow(userId, out userName, out email, out category, out debt, out hasOverdueBooks, out type))
                         {
                             return false;
                         }
@@ -1140,8 +1142,6 @@ namespace RfidStation
                     // The previous user's language, font and tokens are saved before the new
                     // user's data replaces App.CurrentUser.
                     this.CloseUserSession();
-                    BriviRix.UserDebt debt = new BriviRix.UserDebt();
-                    var type = DbType.DbMain;
                     bool inBlackList = false;
                     // userName is still empty here unless the PIN window supplied one, in which
                     // case the library lookup is skipped.
@@ -1228,7 +1228,8 @@ namespace RfidStation
         /// Окно, для ввода пинкода
         /// </summary>
         /// <returns></returns>
-        private bool ShowPinWindow(string userId, out string userName, out string email, out string category)
+        private bool ShowPinWindow(string userId, out string userName, out string email, out string category,
+            out BriviRix.UserDebt debt, out bool hasOverdueBooks, out DbType type)
         {
             var curPage = this.frame.Content as PageWaitingForUserCard;
             // The PIN can only be entered from the waiting page. Elsewhere the login is refused.
@@ -1237,11 +1238,17 @@ namespace RfidStation
                 userName = null;
                 email = null;
                 category = null;
+                debt = null;
+                hasOverdueBooks = false;
+                type = DbType.DbMain;
                 return false;
             }
 
-            // The page's timer is paused and the window dimmed for the whole modal PIN dialog.
+            // The page's timer and card reading are paused and the window dimmed for the whole
+            // modal PIN dialog, so the same card cannot open a second one.
+            var isCardLabelOn = this.TmrCardLabel.IsEnabled;
             curPage.Dt.Stop();
+            this.TmrCardLabel.Stop();
             var pg = new WindowPin(userId);
             this.brdSplash.Visibility = Visibility.Visible;
             pg.ShowDialog();
@@ -1249,9 +1256,13 @@ namespace RfidStation
 
             this.brdSplash.Visibility = Visibility.Hidden;
             curPage.Dt.Start();
+            this.TmrCardLabel.IsEnabled = isCardLabelOn;
             userName = pg.UserName;
             category = pg.Category;
             email = pg.EMail;
+            debt = pg.Debt;
+            hasOverdueBooks = pg.HasOverdueBooks;
+            type = pg.DbType;
             // A closed dialog without a result counts as cancel.
             return dialogResult != null && dialogResult.Value;
         }

@@ -10,8 +10,8 @@ namespace RfidStation
         private readonly MainWindow parent;
         
         /// <summary>
-        /// Page_Loaded sets btnTake.IsEnabled again from its own checks, so the value set here
-        /// lasts only until then.
+        /// Page_Loaded sets btnTake.IsEnabled again from its own checks and keeps this UseDebtMode
+        /// block.
         /// </summary>
         public PageUserCabinet(MainWindow owner)
         {
@@ -74,7 +74,8 @@ namespace RfidStation
             // A null Debt imposes no limit. Overdue books block taking unless AllowTakeIfDebts is
             // set.
             var isTakePossible = (Params.AllowTakeIfDebts || !App.CurrentUser.HasOverdueBooks) 
-                                 && (App.CurrentUser.Debt == null || App.CurrentUser.Debt.CanTake);
+                                 && (App.CurrentUser.Debt == null || App.CurrentUser.Debt.CanTake)
+                                 && !(Params.UseDebtMode && App.CurrentUser.IsUserHaveDebts);
 
             var isReturnPossible = (Params.AllowReturnIfDebts || !App.CurrentUser.HasOverdueBooks)
                 && (App.CurrentUser.Debt == null || App.CurrentUser.Debt.CanReturn);

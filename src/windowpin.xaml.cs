@@ -16,6 +16,9 @@ namespace RfidStation
         public string UserName;
         public string Category;
         public string EMail;
+        public UserDebt Debt;
+        public bool HasOverdueBooks;
+        public DbType DbType;
 
         /// <summary>
         /// userLabel identifies the card. It is passed to the lookup together with the typed PIN on
@@ -56,12 +59,10 @@ namespace RfidStation
         {
             bool isPinOk;
             var pin = tbxPin.Text;
-            UserDebt debt = new UserDebt();
-            bool hasDebts;
-            DbType dbType;
 
-            // Category and EMail are filled by the same call. The debt values are not used here.
-            UserName = BookOperations.GetUserName( userLabel, pin, out isPinOk, out Category, out debt, out EMail, out hasDebts, out dbType);
+            // Category, EMail, debt, overdue flag and library system are filled by the same call
+            // and handed on with the name.
+            UserName = BookOperations.GetUserName( userLabel, pin, out isPinOk, out Category, out Debt, out EMail, out HasOverdueBooks, out DbType);
 
             if (!string.IsNullOrEmpty(UserName))
             {

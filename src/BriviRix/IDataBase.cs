@@ -19,7 +19,7 @@ namespace BriviRix
         /// </summary>
         /// <param name="clientID">идентификатор пользователя (читателя)</param>
         /// <param name="debt"></param>
-        /// <param name="pinCode">устаревшее поле не используется в программе</param>
+        /// <param name="pinCode">ПИН-код читателя; IsPinOk говорит, совпал ли он</param>
         /// <returns></returns>
         UserWithPin GetClientName(string clientID, out UserDebt debt, string pinCode = null);
 

@@ -59,9 +59,11 @@ namespace RfidStation.Pages
                 return;
             }
              
-            await parent.CardLabelProcess(normalizedCode, CardReaderModes.InsertCard);
-
+            // Cleared before the await, so the ticks that come while the card is processed (and
+            // a PIN window is open) do not take the same code again.
             parent.ReadedLabel = "";
+
+            await parent.CardLabelProcess(normalizedCode, CardReaderModes.InsertCard);
         }
 
         /// <summary>

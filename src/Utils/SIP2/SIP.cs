@@ -47,7 +47,7 @@ namespace RfidStation.Utils.SIP2
         {
             debt = null;
             UserWithPin res = new UserWithPin();
-            UserInfo cmd = new UserInfo(clientId, "");
+            UserInfo cmd = new UserInfo(clientId, pin);
             if (_client.SendCommand(cmd))
             {
                 res.readerInfo.Fio = cmd.UserName;

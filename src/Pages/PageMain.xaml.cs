@@ -256,6 +256,8 @@ namespace RfidStation.Pages
             // in the constructor.
             if (!String.IsNullOrEmpty(Params.NewsUrl)) tmrShowNews.Start();
             if (!string.IsNullOrEmpty(Params.RssUrl)) _newsShower.Start();
+            // A banner that came or expired while another page was shown takes effect here.
+            SetBanner();
         }
         
         /// <summary>

@@ -30,6 +30,11 @@ namespace RfidStation
                 btnShare.Visibility = Visibility.Collapsed;
             }
 
+            if (!Params.AllowRating)
+            {
+                colRate.Visibility = Visibility.Collapsed;
+            }
+
             if (Params.PrinterMode != PrinterCheck.PrinterMode.UserChoise)
             {
                 btnReceipt.Visibility = Visibility.Collapsed;
@@ -88,6 +93,15 @@ namespace RfidStation
                 }
             }
 #endregion
+
+            // Оценка и прочитанный объем каждой выданной книги сохраняются для читателя
+            if (Params.AllowRating)
+            {
+                foreach (var book in books.Where(b => b.OperationResult == OperResults.Ok))
+                {
+                    MainWindow.TelriRiaDb.SaveRating(book.BookId, App.CurrentUser.Id, book.AvgRating, book.ReadedVolume);
+                }
+            }
 
             // In Yes mode the receipt is printed automatically before leaving.
             if (Params.PrinterMode == PrinterCheck.PrinterMode.Yes)

@@ -4,12 +4,19 @@ using System.Windows.Data;
 
 namespace RfidStation
 {
-    public class MyRateColumn
+    /// <summary>
+    /// Колонка оценки книги в DataGrid: звезды, прочитанный объем и ползунок 0–100.
+    /// </summary>
+    public class MyRateColumn : DataGridColumn
     {
+        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem) => CreateCellElement(null, dataItem);
+
+        protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem) => CreateCellElement(null, dataItem);
+
         public FrameworkElement CreateCellElement(GridView cell, object dataItem)
         {
             #region сгенерированные фрагменты кода Blend
-            StackPanel stackPanel = new StackPanel();
+            StackPanel stackPanel = null;
             if (stackPanel == null)
             {
                 stackPanel = new StackPanel() { Orientation = Orientation.Vertical };

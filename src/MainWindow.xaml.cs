@@ -1142,6 +1142,12 @@ namespace RfidStation
                     // The previous user's language, font and tokens are saved before the new
                     // user's data replaces App.CurrentUser.
                     this.CloseUserSession();
+                    // After a right PIN the card is the session's at once, so the card reading
+                    // that resumes during the awaits below does not open a second PIN window.
+                    if (Params.UsePinCode)
+                    {
+                        App.CurrentUser.CardUid = userlabel;
+                    }
                     bool inBlackList = false;
                     // userName is still empty here unless the PIN window supplied one, in which
                     // case the library lookup is skipped.

@@ -401,7 +401,7 @@ namespace BriviRix
                 {
                     try
                     {
-                        client.SequentialSearchRead(null, "V30:'"+ id+"' and V910^H <> ''").Where(r => r.HaveNotField("41")).ToList();
+                        rec = client.SequentialSearchRead(null, "V30:'"+ id+"' and V910^H <> ''").Where(r => r.HaveNotField("41")).FirstOrDefault();
                         cont = false;
                     }
                     catch (Exception)
@@ -424,7 +424,7 @@ namespace BriviRix
                 client.PopDatabase();
             }
             if (rec != null)
-                rec.Database = Rdr;
+                rec.Database = Rqst;
             return rec;
 
         }
@@ -488,10 +488,10 @@ namespace BriviRix
             }
             // When no database has the copy under the given prefix (default "IN"), the search is
             // repeated once with prefix "I". The repeated call passes "I", so it does not recurse
-            // again.
+            // again, and the record it returns already carries the database it was found in.
             if (rec == null && queryType != "I")
                 rec = GetRecordFromDBs(id, "I");
-            if (rec != null)
+            if (rec != null && rec.Database == null)
                 rec.Database = db;
             return rec;
         }
@@ -758,7 +758,7 @@ namespace BriviRix
                     SaveIrbisLog("У экземпляра '" + bookID + "' не найдена запись со штрих-кодом");
                     return new CheckoutResult {Name = "", Result = false, DueDate = DateTime.Now};
                 }
-                var bookName = client.FormatRecord("@brief", record.Mfn).TrimEnd('\r', '\n');
+                var bookName = client.FormatRecordDatabase(record.Database, "@brief", record.Mfn).TrimEnd('\r', '\n');
                 var shifr = dfield.HaveSubField('D') ? dfield.GetSubFieldText('D', 0) : "";
                 var bookplace = dfield.HaveSubField('B') ? dfield.GetSubFieldText('B', 0) : "";
                 var db = record.FM("903");
@@ -940,14 +940,18 @@ namespace BriviRix
                     }
                 }
                 var bookField =
-                    bookRecord.Fields.GetField("910")
+                    bookRecord?.Fields.GetField("910")
                         .Where(field1 => field1.GetSubFieldText('H', 0) == docID)
                         .FirstOrDefault();
+                // A copy missing from the catalogue or without 910^H docID has no status to reset,
+                // and the closed loan stands.
+                if (bookField == null)
+                    written = true;
                 // ^A "0" is what GetDocState reports as "03", which makes the copy issuable again.
-                bookField.SetSubField('A', "0");
+                bookField?.SetSubField('A', "0");
                 // WriteRecord already makes three attempts, so this loop allows up to nine writes
                 // of the copy.
-                for (int i = 0; i < countTryGetRecord; i++)
+                for (int i = 0; i < countTryGetRecord && bookField != null; i++)
                 {
                     written = WriteRecord(bookRecord);
                     if (written)
@@ -1117,7 +1121,7 @@ namespace BriviRix
         {
             try
             {
-                if (Connect())
+                if (!Connect())
                     return;
                 try
                 {
@@ -1244,7 +1248,7 @@ namespace BriviRix
                             }
                             attempt++;
                         }
-                        return true;
+                        return !isWritten;
                     }
                 }
                 return false;

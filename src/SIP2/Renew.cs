@@ -84,8 +84,8 @@ namespace RfidStation.SIP2
                 // не забываем, что дата в нашем формате (YYYYMMDD) DateTime.TryParse работать не будет
                 if (!DateTime.TryParse(newDate, out NewReturnDate))
                 {
-                    // A failed TryParse has already set NewReturnDate to DateTime.MinValue, and
-                    // that value stays if both fallbacks throw.
+                    // A failed TryParse has already set NewReturnDate to DateTime.MinValue; if both
+                    // fallbacks throw, the requested date is taken back.
                     try
                     {
                         // The SIP converter is tried first. ParseExact with "yyyyMMdd" runs only
@@ -99,6 +99,7 @@ namespace RfidStation.SIP2
                     }
                     catch 
                     {
+                        NewReturnDate = _renewDate;
                     }
                 }
             }

@@ -99,6 +99,32 @@ namespace RfidStation.Tests
         }
 
         [Fact]
+        public void CheckinOfCopyMissingFromCatalogueClosesLoan()
+        {
+            var irbis = Open();
+
+            var res = irbis.Checkin("0009");
+
+            Assert.True(res.Result);
+            Assert.Equal("R2", res.ClientID);
+            Assert.Equal(new[] { "0008" }, irbis.GetClientChargedDocs("R2"));
+        }
+
+        [Fact]
+        public void RecordsKeepTheDatabaseTheyCameFrom()
+        {
+            Write("OTHER.txt", "#903: KN-5\n#200: ^ADune\n#910: ^A0^H0005\n");
+            Write("RQST.txt", "#30: R1\n#903: KN-2\n#910: ^H0002\n");
+            var irbis = new Irbis(Conn, new[] { "IBIS", "OTHER" }, "RDR", "RQST", "", false, "u");
+
+            Assert.Equal("IBIS", irbis.GetRecordFromDBs("KN-1").Database);
+            Assert.Equal("Dune", irbis.Checkout("R1", "0005").Name);
+            var request = irbis.GetRecordFromRqst("R1");
+            Assert.Equal("KN-2", request.FM("903"));
+            Assert.Equal("RQST", request.Database);
+        }
+
+        [Fact]
         public void RenewMovesDueDateOnceWhenOnlyOneAllowed()
         {
             var irbis = Open(oneRenew: true);

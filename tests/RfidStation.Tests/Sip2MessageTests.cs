@@ -45,6 +45,12 @@ namespace RfidStation.Tests
         }
 
         [Fact]
+        public void ChecksumTrailerIsFoundAfterAzInText()
+        {
+            Assert.True(CheckSum.IsCheckSumCorrect(CheckSum.CheckSumAdd("1803020120240101    120000AOlib|ABB1|AJAZBUKA|AY1")));
+        }
+
+        [Fact]
         public void GetFieldCutsFieldsAsCallersNeed()
         {
             var reply = "64  Y           01520240101    1200000001000000000000AOlib|AAp1|AEIvanov I.|BFstud|CQY|AUb1|AUb2|AY1AZ0000";

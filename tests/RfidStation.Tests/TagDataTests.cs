@@ -15,6 +15,13 @@ namespace RfidStation.Tests
         }
 
         [Fact]
+        public void NumericIdIsUnsigned()
+        {
+            Assert.Equal("255", SpecDmMode.GetBookId(new byte[] { 0x10, 0x01, 0xFF }));
+            Assert.Equal("255", SpecDmMode.Decode(new byte[] { 0x11, 0x01, 0xFF }));
+        }
+
+        [Fact]
         public void BookIdRefusesShortOrUnknownData()
         {
             Assert.Null(SpecDmMode.GetBookId(new byte[] { 0x10 }));

@@ -219,7 +219,7 @@ namespace RfidStation.Utils.AsyncData
                         SetNoData();
                         PipeType[] retvals = Data.ToArray();
                         Data.Clear();
-                        waitProcessItems += Data.Count;
+                        waitProcessItems += retvals.Length;
                         return retvals;
                     }
                 }
@@ -238,7 +238,7 @@ namespace RfidStation.Utils.AsyncData
                 SetNoData();
                 PipeType[] retvals = Data.ToArray();
                 Data.Clear();
-                waitProcessItems += Data.Count;
+                waitProcessItems += retvals.Length;
                 return retvals;
             }
         }

@@ -377,6 +377,7 @@ namespace RfidStation.Utils.AsyncData
                 // Background threads do not keep the process alive on exit.
                 Thread temp = new Thread(Proc) { Name = name + i.ToString(), IsBackground = true };
                 temp.Start();
+                threads.Add(temp);
             }
 
         }

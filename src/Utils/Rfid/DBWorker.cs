@@ -396,7 +396,7 @@ namespace RfidStation.Utils.Rfid
             else
             {
                 res = db.GetDocInfo(dbCommand.Tag.Id);
-                if (res==null&&Params.IsUseSecondAbis)
+                if (res==null&&db2!=null)
                 {
                     res = db2.GetDocInfo(dbCommand.Tag.Id);
                 }
@@ -468,7 +468,8 @@ namespace RfidStation.Utils.Rfid
                             break;
                     }
 
-                    if (res.Duedate.Length==8)
+                    // A blank or zero-filled date goes to the fallback below.
+                    if (res.Duedate.Length==8&&DateTime.TryParseExact(res.Duedate, "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out _))
                     {
                         int year = Convert.ToInt32(res.Duedate.Substring(0, 4));
                         int month = Convert.ToInt32(res.Duedate.Substring(4, 2));
@@ -533,8 +534,8 @@ namespace RfidStation.Utils.Rfid
             ids = App.CurrentUser.DbType == DbType.DbMain
                 ? db.GetRequestedDocs(clientId)
                 : db2.GetRequestedDocs(clientId);
-            // A null reply from the chosen system is retried on db2.
-            if (ids==null)
+            // A null reply from the chosen system is retried on db2, when there is one.
+            if (ids==null&&db2!=null)
             {
                 ids = db2.GetRequestedDocs(clientId);
             }
@@ -559,7 +560,7 @@ namespace RfidStation.Utils.Rfid
             ids = App.CurrentUser.DbType == DbType.DbMain
                 ? db.GetRecomendedDocs(clientId)
                 : db2.GetRecomendedDocs(clientId);
-            if (ids==null)
+            if (ids==null&&db2!=null)
             {
                 ids = db2.GetRecomendedDocs(clientId);
             }
@@ -619,12 +620,14 @@ namespace RfidStation.Utils.Rfid
 
 
         /// <summary>
-        /// Disconnects only the main link, then aborts the thread. Exceptions from Abort are
-        /// ignored.
+        /// Disconnects the main link and the second one when there is one, then aborts the thread.
+        /// Exceptions from Abort are ignored.
         /// </summary>
         public void Stop()
         {
             InvalidateDB();
+            if (db2 != null)
+                InvalidateDB(DbType.DbSecond);
             try
             {
                 dbThread.Abort();

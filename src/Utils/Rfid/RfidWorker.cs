@@ -27,7 +27,7 @@ namespace RfidStation.Utils.Rfid
         public DBWorker dbworker;
         private bool isError;
         
-        public readonly Thread rfidThread;
+        public Thread rfidThread;
 
         public RfidWorker(int countTryReadDm, TagStore store)
         {
@@ -79,6 +79,9 @@ namespace RfidStation.Utils.Rfid
             if (!isStarted && !rfidThread.IsAlive)
             {
                 isStarted = true;
+                // A thread that has run to its end cannot start again, so after Stop a new one polls.
+                if ((rfidThread.ThreadState & ThreadState.Stopped) != 0)
+                    rfidThread = new Thread(RfidWorks) { IsBackground = true, Name = rfidThread.Name };
                 rfidThread.Start();
                 // A failed port open is ignored, and RFID polling still runs.
                 try

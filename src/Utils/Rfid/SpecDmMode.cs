@@ -38,9 +38,9 @@ namespace RfidStation.Utils.Rfid
             {
                 case byte.MinValue + 1:
                     // BigInteger reads little-endian, so reversing the bytes treats the payload as
-                    // big-endian: 01 00 gives 256. A payload whose first byte has its top bit set
-                    // comes out negative.
-                    return new BigInteger(innerData.Reverse().ToArray()).ToString();
+                    // big-endian: 01 00 gives 256. The zero byte added on top keeps the number
+                    // unsigned, so FF gives 255.
+                    return new BigInteger(innerData.Reverse().Concat(new byte[] { 0 }).ToArray()).ToString();
                 case byte.MinValue + 2:
                     return BitConverter.ToString(innerData.ToArray()).Replace("-", string.Empty) ?? String.Empty;
                 case byte.MinValue + 3:
@@ -119,7 +119,7 @@ namespace RfidStation.Utils.Rfid
             switch (encoding)
             {
                 case byte.MinValue + 1:
-                    return new BigInteger(dataSegment.ToArray().Reverse().ToArray()).ToString();
+                    return new BigInteger(dataSegment.ToArray().Reverse().Concat(new byte[] { 0 }).ToArray()).ToString();
                 case byte.MinValue + 2:
                     return BitConverter.ToString(dataSegment.ToArray()).Replace("-", string.Empty) ?? String.Empty;
                 case byte.MinValue + 3:

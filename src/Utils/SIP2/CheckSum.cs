@@ -32,7 +32,7 @@ namespace RfidStation.Utils.SIP2
 
             try
             {
-                int cs = response.IndexOf("AZ", StringComparison.Ordinal);
+                int cs = response.LastIndexOf("AZ", StringComparison.Ordinal);
                 if (cs < 0)
                 {
                     return false;

@@ -78,9 +78,15 @@ namespace RfidStation
 
 		private void FirstLoad()
 		{
-			// An empty list leaves the three slots showing whatever they held before.
-			if (Items.Count == 0)
+			// Views of an earlier list are dropped; no list or an empty one also empties the three
+			// slots, so no stale item stays shown or clickable.
+			_carItems.Clear();
+			if (Items == null || Items.Count == 0)
+			{
+				vbLeft.Child = vbRight.Child = vbCenter.Child = null;
+				SelectedIndex = -1;
 				return;
+			}
 
 			try
 			{
@@ -128,10 +134,8 @@ namespace RfidStation
 			int n = -1;
 			for (int i = 0; i < Items.Count; i++)
 			{
-				// Matches by Title, so the first item with an equal title wins; if that is not the
-				// same object, ContainsKey below fails and all slots stay empty while
-				// SelectedIndex has moved.
-				if (Items[i].Title == item.Title)
+				// Matches the object itself, so items with equal titles stay apart.
+				if (Items[i] == item)
 				{
 					n = i;
 					break;

@@ -568,7 +568,9 @@ namespace RfidStation
         private void SetConfigWatcher()
         {
             this.watcher = new FileSystemWatcher(Environment.CurrentDirectory) { NotifyFilter = NotifyFilters.LastWrite, Filter = "config.ini" };
-            this.watcher.Changed += this.Watcher_Changed;
+            // Changed comes on a pool thread; resources, timers and Params are changed on the UI
+            // thread, in the order the events came.
+            this.watcher.Changed += (s, e) => this.Dispatcher.BeginInvoke(new Action(() => this.Watcher_Changed(s, e)));
             this.watcher.EnableRaisingEvents = true;
         }
 
@@ -1445,7 +1447,7 @@ namespace RfidStation
             {
                 try
                 {
-                    var fs = new FileStream("Logo.xaml", FileMode.Open);
+                    using var fs = new FileStream("Logo.xaml", FileMode.Open);
                     var context = new ParserContext();
                     context.XmlnsDictionary.Add("", "http://schemas.microsoft.com/winfx/2006/xaml/presentation");
                     context.XmlnsDictionary.Add("x", "http://schemas.microsoft.com/winfx/2006/xaml");

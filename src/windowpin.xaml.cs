@@ -52,6 +52,8 @@ namespace RfidStation
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
+            // The message timer must not fire on the closed window.
+            tmrShowMsg.Stop();
             DialogResult = false;
         }
 

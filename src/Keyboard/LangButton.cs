@@ -53,6 +53,6 @@ namespace RfidStation.Keyboard
         }
         
         public static readonly DependencyProperty IsSelectProperty =
-            DependencyProperty.Register("IsSelect", typeof(bool), typeof(FontButton));
+            DependencyProperty.Register("IsSelect", typeof(bool), typeof(LangButton));
     }
 }

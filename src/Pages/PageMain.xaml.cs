@@ -218,8 +218,13 @@ namespace RfidStation.Pages
         private void btnShowUnivercitySite_Click(object sender, RoutedEventArgs e)
         {
             // Link restriction is lifted only when AllowDomain is exactly "ignore".
+            // остановка таймера, иначе он откроет то же окно поверх открытого
+            tmrShowNews.Stop();
             parent.Rss.LoadRss(Params.UnivercitySite, Params.UnivercitySite, Params.AllowDomain == "ignore");
             parent.Rss.ShowDialog();
+
+            // перезапустить
+            RefreshNewsTimer();
         }
 
         /// <summary>
@@ -229,16 +234,26 @@ namespace RfidStation.Pages
         /// <param name="e"></param>
         private void btnShowLibrarySite_Click(object sender, RoutedEventArgs e)
         {
+            // остановка таймера, иначе он откроет то же окно поверх открытого
+            tmrShowNews.Stop();
             parent.Rss.LoadRss(Params.LibrarySite, Params.LibrarySite, Params.AllowDomain == "ignore");
             parent.Rss.ShowDialog();
+
+            // перезапустить
+            RefreshNewsTimer();
         }
 
         private void carRss_ItemClick(object sender, string url)
         {
             // For carousel items, AllowDomain is passed as the second argument instead of the item
             // URL.
+            // остановка таймера, иначе он откроет то же окно поверх открытого
+            tmrShowNews.Stop();
             parent.Rss.LoadRss(url, Params.AllowDomain, Params.AllowDomain == "ignore");
             parent.Rss.ShowDialog();
+
+            // перезапустить
+            RefreshNewsTimer();
         }
 
         #region Обработчики событий

@@ -71,12 +71,14 @@ namespace RfidStation.Pages
         /// </summary>
         private void ShowSelectionModeWindow()
         {
-            // Both readers stop so no card is taken while the mode dialog is open.
+            // Both readers and the page timeout stop so no card is taken and the page is not left
+            // while the mode dialog is open.
             tmrReadScanCode.Stop();
             parent.TmrCardLabel.Stop();
+            Dt.Stop();
             var selectModeWindow = new ChangeModeWindow();
-            // Cancel or choosing the current mode resumes reading; a real change hands over to
-            // App.ChangeWorkMode and leaves the timers stopped.
+            // Cancel or choosing the current mode resumes reading and the timeout; a real change
+            // hands over to App.ChangeWorkMode and leaves the timers stopped.
             if (selectModeWindow.ShowDialog() == true && selectModeWindow.SelectedMode != Params.WorkMode)
             {
                 App.ChangeWorkMode(selectModeWindow.SelectedMode);
@@ -84,6 +86,7 @@ namespace RfidStation.Pages
             else
             {
                 tmrReadScanCode.Start();
+                Dt.Start();
                 if (Params.TwoCardReaders)
                 {
                     parent.TmrCardLabel.Start();

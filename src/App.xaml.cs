@@ -254,7 +254,7 @@ namespace RfidStation
                 {
                     try
                     {
-                        XmlReader x = XmlReader.Create(Path.Combine(dir, l + ".xaml"));
+                        using XmlReader x = XmlReader.Create(Path.Combine(dir, l + ".xaml"));
                         _langResources[l] = (ResourceDictionary)XamlReader.Load(x);
                     }
                     catch

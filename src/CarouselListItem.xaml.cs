@@ -44,12 +44,12 @@ namespace RfidStation
 			title = (Item.Title);
 			var d = Item.Description;
 
-			// Drops leading line breaks: a newline at index 0 or 1 removes the first character, so
-			// "\r\n\r\nText" becomes "Text" in four passes.
+			// Drops leading line breaks: a newline at index 0, or at 1 after a carriage return,
+			// removes the first character, so "\r\n\r\nText" becomes "Text" in four passes.
 			while (true)// простите пожалуйста
 			{
 				int n = d.IndexOf("\n");
-				if (n == 1 || n == 0)
+				if (n == 1 && d[0] == '\r' || n == 0)
 				{
 					d = d.Remove(0, 1);
 					continue;

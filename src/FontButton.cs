@@ -20,7 +20,7 @@ namespace RfidStation
                 SetValue(IsToggleProperty, value);
                 if (PropertyChanged != null)
                 {
-                    PropertyChanged(this, new PropertyChangedEventArgs("IsToogle"));
+                    PropertyChanged(this, new PropertyChangedEventArgs("IsToggle"));
                 }
             }
         }

@@ -39,6 +39,7 @@ namespace RfidStation
         #region Свойства (описания в xaml не заходили)
         private ShiftStates shiftState;
         private Brush btnStyle;
+        private Thickness btnThickness;
 
 
 
@@ -70,6 +71,7 @@ namespace RfidStation
                 if (value != ShiftStates.Caps)
                 {
                     btnShift.BorderBrush = btnStyle;
+                    btnShift.BorderThickness = btnThickness;
 
                 }
                 switch (value)
@@ -129,6 +131,7 @@ namespace RfidStation
             InitializeComponent();
             // Saved from the XAML so that leaving Caps can put the original border back.
             btnStyle = this.btnShift.BorderBrush;
+            btnThickness = this.btnShift.BorderThickness;
 
         }
         /// <summary>

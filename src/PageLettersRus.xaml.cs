@@ -39,6 +39,7 @@ namespace RfidStation
         #region Свойства (как описания в xaml не заходили)
         private ShiftStates shiftState;
         private Brush btnStyle;
+        private Thickness btnThickness;
 
 
 
@@ -65,6 +66,7 @@ namespace RfidStation
                 if (value != ShiftStates.Caps)
                 {
                     btnShift.BorderBrush = btnStyle;
+                    btnShift.BorderThickness = btnThickness;
 
                 }
                 switch (value)
@@ -125,6 +127,7 @@ namespace RfidStation
         {
             InitializeComponent();
             btnStyle = this.btnShift.BorderBrush;
+            btnThickness = this.btnShift.BorderThickness;
             if (Params.UseIE)
             {
                 // Only done in browser mode. Switching back to the English page does not set the

@@ -490,7 +490,7 @@ namespace RfidStation
             {
                 // The default queue is fetched and refreshed on every read, so the result reflects
                 // the printer at that moment.
-                var defaultPrintQueue =
+                using var defaultPrintQueue =
                     System.Printing.LocalPrintServer.GetDefaultPrintQueue();
                 defaultPrintQueue.Refresh();
                 // The power-off bit is checked before QueueStatus, so it wins over any other

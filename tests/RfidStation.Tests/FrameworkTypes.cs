@@ -81,11 +81,12 @@ namespace System.Printing
     [Flags]
     public enum PrintQueueStatus { None = 0, PaperOut = 0x10, PaperProblem = 0x40 }
 
-    public class PrintQueue
+    public class PrintQueue : IDisposable
     {
         public PrintQueueAttributes QueueAttributes { get; }
         public PrintQueueStatus QueueStatus { get; }
         public void Refresh() { }
+        public void Dispose() { }
     }
 
     public static class LocalPrintServer

@@ -140,13 +140,15 @@ namespace RfidStation
         {
             get
             {
-                // On issue, Available is the success state. Reserved and UnknownBook show no text.
+                // On issue, Available is the success state. Reserved, UnknownBook and Load show no
+                // text.
                 switch (Status)
                 {
                     case BookState.Available: 
                         return (string)Application.Current.Resources["Ok"];
                     case BookState.Reserved:
                     case BookState.UnknownBook: 
+                    case BookState.Load:
                         return "";
                     default: return (string)Application.Current.Resources["Error"];
                 }
@@ -231,13 +233,14 @@ namespace RfidStation
         /// Результат последней проведенной операции
         /// </summary>
         public OperResults OperationResult { get { return _operationResult; } 
-            // ImgOperResult is derived from this value, so it is notified here too; otherwise a
-            // bound icon would keep showing the old result.
+            // ImgOperResult and OperationResultName are derived from this value, so they are
+            // notified here too; otherwise a bound icon or text would keep showing the old result.
             set
             {
                 _operationResult = value;
                 OnPropertyChanged("OperationResult");
                 OnPropertyChanged("ImgOperResult");
+                OnPropertyChanged("OperationResultName");
             }
         }
         /// <summary>

@@ -171,9 +171,6 @@ namespace RfidStation
         /// </summary>
         private void BtnReturnBooks_Click(object sender, EventArgs e)
         {
-            // This is set before any check, so from the first press on, Unloaded no longer stops
-            // or disposes the worker.
-            isContinue = true;
             // проверяем есть ли на чем вернуть
             if (books == null)
             {
@@ -201,8 +198,12 @@ namespace RfidStation
                     return;
                 }
             }
-            // The worker passes to the next page. Books are passed only in offline mode; otherwise
-            // the next page fills its own list from the return events.
+            // The worker passes to the next page, so Unloaded no longer stops or disposes it, and
+            // this page stops taking its tag events. Books are passed only in offline mode;
+            // otherwise the next page fills its own list from the return events.
+            isContinue = true;
+            worker.Tagstore.Added -= Tagstore_Added;
+            worker.Tagstore.Removed -= Tagstore_Removed;
             parent.frame.Content = new PageBooksToReturn2(parent, worker, debt > 0, MainWindow.NotAbisConnect && Params.WorkIfNotAbisConnection ? books : null);
         }
 

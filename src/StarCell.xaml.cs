@@ -8,7 +8,7 @@ namespace RfidStation
         public FrameworkElement CreateCellElement(GridView cell, object dataItem)
         {
             #region сгенерированные фрагменты кода Blend
-            ImTheSuperStar imTheSuperStar = new ImTheSuperStar();
+            ImTheSuperStar imTheSuperStar = null;
             if (imTheSuperStar == null)
             {
                 imTheSuperStar = new ImTheSuperStar();

@@ -116,7 +116,8 @@ namespace RfidStation
 				pc.XmlnsDictionary.Add("x", "http://schemas.microsoft.com/winfx/2006/xaml");
 
 
-				return (Canvas)System.Windows.Markup.XamlReader.Load(xamlStream, pc);
+				using (xamlStream)
+					return (Canvas)System.Windows.Markup.XamlReader.Load(xamlStream, pc);
 			}
 
 			private void LoadCanvases()

@@ -168,7 +168,7 @@ namespace RfidStation
             long userId = 0;
             try
             {
-                var response = GetRequest("access_token="+AccessToken, ApiUrl);
+                using var response = GetRequest("access_token="+AccessToken, ApiUrl);
                 
                 if (response!=null)
                     try
@@ -216,7 +216,7 @@ namespace RfidStation
             var reqStr = "access_token=" + AccessToken;
             try
             {
-                var response = PostRequest(reqStr, postUrl);
+                using var response = PostRequest(reqStr, postUrl);
                 if (response == null) return false;
                 var user = new Response();
                 try
@@ -236,7 +236,7 @@ namespace RfidStation
             catch {
                 //ignore
             }
-            return true;
+            return false;
         }
         
         [System.Runtime.Serialization.DataContract]

@@ -43,15 +43,17 @@ namespace SimpleRss
             {
                 foreach (var s in urls)
                 {
-                    var feed = SyndicationFeed.Load(new MyXmlReader(s));
+                    SyndicationFeed feed;
+                    using (var reader = new MyXmlReader(s))
+                        feed = SyndicationFeed.Load(reader);
                     var rssFormatter = feed.GetRss20Formatter();
                     foreach (var item in feed.Items)
                     {
                         // Markup is stripped by plain replacement of a few fixed tags and
                         // entities. An item without a summary or link throws and ends reading like
                         // any other error.
-                        string title = item.Title.Text.Replace("&nbsp;", " ").Replace("</p>", "").Replace("<p>", "").Replace("</b>", "").Replace("<b>", "").Replace("&laquo;", "«").Replace("&raquo", "»");
-                        string descr = item.Summary.Text.Replace("&nbsp;", " ").Replace("</p>", "").Replace("<p>", "").Replace("</b>", "").Replace("<b>", "").Replace("&laquo;", "«").Replace("&raquo", "»");
+                        string title = item.Title.Text.Replace("&nbsp;", " ").Replace("</p>", "").Replace("<p>", "").Replace("</b>", "").Replace("<b>", "").Replace("&laquo;", "«").Replace("&raquo;", "»");
+                        string descr = item.Summary.Text.Replace("&nbsp;", " ").Replace("</p>", "").Replace("<p>", "").Replace("</b>", "").Replace("<b>", "").Replace("&laquo;", "«").Replace("&raquo;", "»");
                         list.Add(new RssItem(title, descr, item.PublishDate.LocalDateTime, item.Links[0].Uri.ToString()));
                     }
                 }

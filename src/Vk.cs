@@ -58,9 +58,9 @@ namespace RfidStation
                 // The token is stored on the current user before the request, so it stays there
                 // even if the post fails.
                 App.CurrentUser.VkToken = AccessToken;
-                var getData = "v=5.90&message=" + msg + "&access_token=" + AccessToken;
-                var resp = GetRequest(getData, VkApiUrl + "wall.post");
-                Stream str = resp.GetResponseStream();
+                var getData = "v=5.90&message=" + Uri.EscapeDataString(msg ?? "") + "&access_token=" + AccessToken;
+                using var resp = GetRequest(getData, VkApiUrl + "wall.post");
+                using Stream str = resp.GetResponseStream();
                 byte[] array = { };
                 using (var ms = new MemoryStream())
                 {

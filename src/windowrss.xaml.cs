@@ -148,8 +148,9 @@ namespace RfidStation
         }
 
         /// <summary>
-        /// When allowDomain is set, any URI containing it as text is allowed. When it is empty,
-        /// only the exact starting url is allowed.
+        /// When allowDomain is set, a URI is allowed when it contains it as text and its host is
+        /// the domain (the part of allowDomain before any '/' or ':') or a subdomain of it. When
+        /// it is empty, only the exact starting url is allowed.
         /// </summary>
         private void web_Navigating(object sender, NavigatingCancelEventArgs e)
         {
@@ -158,7 +159,9 @@ namespace RfidStation
 
             if (allowDomain != "")
             {
-                if (e.Uri.ToString().IndexOf(allowDomain) < 0)
+                string host = allowDomain.Split('/', ':')[0];
+                if (e.Uri.ToString().IndexOf(allowDomain) < 0 ||
+                    !(e.Uri.Host.Equals(host, StringComparison.OrdinalIgnoreCase) || e.Uri.Host.EndsWith("." + host, StringComparison.OrdinalIgnoreCase)))
                     e.Cancel = true;
             }
             else

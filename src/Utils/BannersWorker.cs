@@ -49,8 +49,8 @@ namespace RfidStation.Utils
         {
             lock (locker)
             {
-                // A null result (no connection, no table, no rows or any error) keeps the previous
-                // list and skips the callback.
+                // A null result (no connection, no table or any error) keeps the previous list and
+                // skips the callback.
                 if (e.Result == null) return;
                 var result = (List<Banner>)e.Result;
                 if (!IsEquals(_value, result)) _updateInfoCallback(result);
@@ -199,10 +199,9 @@ namespace RfidStation.Utils
                 cmd.Parameters.Add("@now", SqlDbType.DateTime).Value = DateTime.Now;
                 using (SqlDataReader rdr = cmd.ExecuteReader())
                 {
-                    // No rows returns null, not an empty list, so the callback never receives an
-                    // empty list.
+                    // No rows returns the empty list, so the callback clears the banners shown.
                     if (!rdr.HasRows)
-                        return null;
+                        return result;
 
                     while (rdr.Read())
                     {

@@ -56,13 +56,18 @@ namespace RfidStation.Utils.Mail
                 // of the body.
                 int stopChildIndex = body.IndexOf("{endBookTemplate}", StringComparison.InvariantCulture);
                 if (stopChildIndex <= startChildIndex)
+                {
+                    // An end marker before the start is removed too, which moves the start left.
+                    if (stopChildIndex >= 0)
+                        startChildIndex -= "{endBookTemplate}".Length;
                     stopChildIndex = body.Length;
+                }
 
                 body = body.Replace("{startBookTemplate}", "").Replace("{endBookTemplate}", "");
                 // Both markers are gone, so the end index shifts left by the 19-character start
                 // marker. In A{startBookTemplate}B{endBookTemplate}C the end index goes from 21 to
                 // 2, leaving the section "B" in the body "ABC".
-                stopChildIndex -= "{startBookTemplate}".Length;
+                stopChildIndex = Math.Min(stopChildIndex - "{startBookTemplate}".Length, body.Length);
 
                 string subTemplate = body.Substring(startChildIndex, stopChildIndex - startChildIndex);
                 body = body.Remove(startChildIndex, stopChildIndex - startChildIndex);
@@ -161,11 +166,11 @@ namespace RfidStation.Utils.Mail
             try
             {
                 // A new SmtpClient is created for each message.
-                System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(_smtpServer, _smtpPort);
+                using System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(_smtpServer, _smtpPort);
                 client.Credentials = new NetworkCredential(_smtpLogin, _smtpPass);
                 client.EnableSsl = _isEnableSsl;
                 
-                MailMessage message = new MailMessage
+                using MailMessage message = new MailMessage
                 {
                     From = new MailAddress(_smtpLogin),
                     Subject = mail.Subject,

@@ -143,7 +143,10 @@ namespace SmartShelf.Core.Shelf
         /// </summary>
         public List<ShelfTagInfo> GetListToResetCounter()
         {
-            return tags.Where(x => x.Value.CountTakes == 0 && (DateTime.Now - x.Value.LastRead).TotalMinutes >= RfidStation.Params.MinutesToResetTakesCounter).Select(x => x.Value).ToList();
+            lock (tags)
+            {
+                return tags.Where(x => x.Value.CountTakes == 0 && (DateTime.Now - x.Value.LastRead).TotalMinutes >= RfidStation.Params.MinutesToResetTakesCounter).Select(x => x.Value).ToList();
+            }
         }
 
         /// <summary>
@@ -261,7 +264,10 @@ namespace SmartShelf.Core.Shelf
 
         public List<ShelfTagInfo> GetTags()
         {
-            return tags.Select(x => x.Value).ToList();
+            lock (tags)
+            {
+                return tags.Select(x => x.Value).ToList();
+            }
         }
 
         /// <summary>

@@ -33,6 +33,7 @@ namespace SmartShelf.Core.Shelf.Db
 		readonly ShelfTagStore store;
 		readonly Thread dbThread;
 		bool prevStatus;
+		volatile bool isStopped;
 
 		/// <summary>
 		/// Must be set before a GetInfo returns state "04". Otherwise the access throws and DBWorks
@@ -181,6 +182,8 @@ namespace SmartShelf.Core.Shelf.Db
 			OnStatusChanged(Reconnect());
 			foreach (var dbCommand in DbCommands)
 			{
+				if (isStopped)
+					break;
 				try
 				{
 					// Commands wait here until the connection returns rather than being dropped.
@@ -205,6 +208,7 @@ namespace SmartShelf.Core.Shelf.Db
 
 		public void Stop()
 		{
+			isStopped = true;
 			InvalidateDB();
 		}
 	}

@@ -179,6 +179,7 @@ namespace SmartShelf.Core.Shelf.Rfid
 						}
 						catch (Exception)
 						{
+							continue;
 						}
 					}
 					var inf = store.SetDM(sn, DM);
@@ -201,7 +202,7 @@ namespace SmartShelf.Core.Shelf.Rfid
 			lock (snsToSetEas)
 			{
 				// Runs in reverse so RemoveAt(i) does not shift entries not yet visited. A write
-				// that returns false stays queued and is retried next cycle.
+				// that returns false or throws stays queued and is retried next cycle.
 				for (int i = snsToSetEas.Count-1; i >=0 ; i--)
 				{
 					var com = snsToSetEas[i];
@@ -217,6 +218,7 @@ namespace SmartShelf.Core.Shelf.Rfid
 					}
 					catch (Exception)
 					{
+						continue;
 					}
 					dbworker.DbCommands.Push(new ShelfDbCommand()
 						{
@@ -243,8 +245,8 @@ namespace SmartShelf.Core.Shelf.Rfid
 			);
 			if (bookOut.ContainsKey(tag.DM))
 				bookOut.Remove(tag.DM);
-			if (blackList.ContainsKey(tag.DM))
-				blackList[tag.DM] = 0;
+			if (blackList.ContainsKey(tag.SN))
+				blackList[tag.SN] = 0;
 		}
 		void BookOutEvent(ShelfTagStore.ShelfTagInfo tag)
 		{

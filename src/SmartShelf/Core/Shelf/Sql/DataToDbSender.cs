@@ -136,7 +136,11 @@ namespace SmartShelf.Core.Shelf.Sql
                 command.Parameters.Add("@serialID", System.Data.SqlDbType.VarChar).Value = serialID;
                 command.ExecuteNonQuery();
             }
-            catch { }
+            catch (Exception e)
+            {
+                Console.WriteLine("Dtbs reset: " + e.Message);
+                InvalidateDB();
+            }
         }
 
         /// <summary>

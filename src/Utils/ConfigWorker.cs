@@ -186,9 +186,9 @@ namespace RfidStation.Utils
         {
             List<Config> parameters = new List<Config>();
             if (!Reconnect()) return null;
-            // SetSerialID returns true on every path. A failed lookup leaves _serialId at -1 and
-            // is retried on the next poll instead of stopping the load.
-            if (_serialId == -1 && !SetSerialID()) return null;
+            // SetSerialID returns true on every path. A failed lookup leaves _serialId at -1, so
+            // the load stops and is retried on the next poll.
+            if (_serialId == -1 && (!SetSerialID() || _serialId == -1)) return null;
             // The shelf id is resolved only when a shelf is used, and its result is not checked;
             // -1 is retried each poll.
             if (Params.UseShelf && _shelfSerial == -1) SetShelfSerialID();
@@ -307,7 +307,7 @@ namespace RfidStation.Utils
                     }                  
                 }
                 // задаём описание устройству
-                if (_serialId > -1)
+                if (_shelfSerial > -1)
                 {
                     SqlCommand cmd3 = new SqlCommand("Update lib_Serials set Caption = 'Умный стеллаж' where ID = @serialId", _db);
                     cmd3.Parameters.Add("@serialId", SqlDbType.Int).Value = _shelfSerial;

@@ -162,8 +162,10 @@ namespace RfidStation
 			}
 
 			// Set before navigating, so this page's Unloaded handler leaves the worker alive for
-			// the next page.
+			// the next page; this page stops taking its tag events.
 			isContinue = true;
+			worker.Tagstore.Removed -= Tagstore_Removed;
+			worker.Tagstore.Added -= Tagstore_Added;
 
 			switch (operationType)
 			{

@@ -301,6 +301,8 @@ namespace RfidStation
 
 
             TelriRiaDb = new DbWork(Params.IdDataSource);
+            // SetTimers ran before the database was made, so the first pulse is sent here.
+            this.TmrSendPulse_Tick(null, null);
 
             if (Params.UseGlobalConfig)
             {

@@ -138,6 +138,11 @@ namespace RfidStation
 					if (books.Any(b => b.OperationResult == OperResults.Error))
 						parent.SetColor(LightColors.Red);
 
+					// SqlId 0 means the id has not been looked up yet; as on the take page, it is
+					// fetched once, and only when there is something to log.
+					if (App.CurrentUser.SqlId == 0 && books.Any(b => b.OperationResult == OperResults.Ok))
+						App.CurrentUser.SqlId = MainWindow.TelriRiaDb.GetUserId(App.CurrentUser.Id);
+
 					foreach (var book in books)
 					{
 						if (book.OperationResult == OperResults.Ok)

@@ -539,15 +539,15 @@ namespace BriviRix
         {
             if (!client.Connected && !Connect())
                 return null;
-            var bookGui = "";
-            var place = "";
-            var rstatus = "";
-            var readerID = "";
+            var cipher = "";
+            var inv = "";
+            var docType = "";
+            var location = "";
             var record = GetRecordFromDBs(docID);
             if (record == null)
                 return null;
             RecordField field = null;
-            bookGui = record.FM("903");
+            cipher = record.FM("903");
             field = record.Fields.GetField("910")
                 .Where(field1 => field1.GetSubFieldText('H', 0) == docID)
                 .FirstOrDefault();
@@ -580,11 +580,11 @@ namespace BriviRix
             SaveIrbisLog("Книга [" + docID + "], статус: " + docstate);
             if (field != null)
             {
-                readerID = field.GetSubFieldText('D', 0);
-                place = field.GetSubFieldText('B', 0);
-                return new DocInfo(name, duedate, place, bookGui, readerID, docstate, holder_id, rstatus, true);
+                location = field.GetSubFieldText('D', 0);
+                inv = field.GetSubFieldText('B', 0);
+                return new DocInfo(name, duedate, inv, cipher, location, docstate, holder_id, docType, true);
             }
-            return new DocInfo(name, duedate, "", bookGui, "", docstate, holder_id, rstatus, true);
+            return new DocInfo(name, duedate, "", cipher, "", docstate, holder_id, docType, true);
         }
 
         /// <summary>
@@ -667,12 +667,12 @@ namespace BriviRix
         /// because every on-hands filter in this class keeps only fields whose ^F starts with "*".
         /// Checkin later replaces ^F with the return date. Dates are stored as yyyyMMdd.
         /// </summary>
-        private RecordField GetChecoutedRecordField(string shif, string chz, string db, string bookID, string bookName, string b, DateTime dueDate)
+        private RecordField GetChecoutedRecordField(string shif, string chz, string db, string bookID, string bookName, string inv, DateTime dueDate)
         {
             var fld = new RecordField("40");
             fld.SubFields.Add(new SubField('F', "******"));
             fld.SubFields.Add(new SubField('A', shif));
-            fld.SubFields.Add(new SubField('B', b));
+            fld.SubFields.Add(new SubField('B', inv));
             fld.SubFields.Add(new SubField('K', chz));
             fld.SubFields.Add(new SubField('V', String.IsNullOrEmpty(place) ? "*" : place));
             fld.SubFields.Add(new SubField('D', DateTime.Now.ToString("yyyyMMdd")));
@@ -759,9 +759,9 @@ namespace BriviRix
                     return new CheckoutResult {Name = "", Result = false, DueDate = DateTime.Now};
                 }
                 var bookName = client.FormatRecordDatabase(record.Database, "@brief", record.Mfn).TrimEnd('\r', '\n');
-                var shifr = dfield.HaveSubField('D') ? dfield.GetSubFieldText('D', 0) : "";
-                var bookplace = dfield.HaveSubField('B') ? dfield.GetSubFieldText('B', 0) : "";
-                var db = record.FM("903");
+                var location = dfield.HaveSubField('D') ? dfield.GetSubFieldText('D', 0) : "";
+                var inv = dfield.HaveSubField('B') ? dfield.GetSubFieldText('B', 0) : "";
+                var cipher = record.FM("903");
                 var reader = GetRecordFromRdr(clientID, "RI");
                 if (reader == null)
                 {
@@ -794,7 +794,7 @@ namespace BriviRix
                 // goes to ^A, the copy's 910^D to ^K, the catalogue database name to ^G and 910^B
                 // to ^B.
                 var newRecord =
-                    GetChecoutedRecordField(db, shifr, record.Database, bookID, bookName, bookplace, returnDate);
+                    GetChecoutedRecordField(cipher, location, record.Database, bookID, bookName, inv, returnDate);
                 // The loan is written to the reader record before the copy is marked as issued. If
                 // this write fails, the catalogue is still untouched and the copy can still be
                 // issued.

@@ -23,7 +23,7 @@ namespace BriviRix
         /// <summary>
         ///     Путь к папке с логом сервера Ирбис
         /// </summary>
-        private string logfolder;
+        private string logPath;
 
         private string returnDebtFormat = "";
         private string takeDebtFormat = "";
@@ -55,7 +55,7 @@ namespace BriviRix
             this.onlyOneRenew = onlyOneRenew;
             this.ageControl = ageControl;
             // The log file irbislog.txt lies beside the executing assembly.
-            logfolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "irbislog.txt");
+            logPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "irbislog.txt");
         }
 
         /// <summary>
@@ -720,7 +720,7 @@ namespace BriviRix
                 return;
             try
             {
-                File.AppendAllText(logfolder, (isFirst ? Environment.NewLine : "") + DateTime.Now.ToString() + "\t" + msg + Environment.NewLine);
+                File.AppendAllText(logPath, (isFirst ? Environment.NewLine : "") + DateTime.Now.ToString() + "\t" + msg + Environment.NewLine);
             }
             catch
             {

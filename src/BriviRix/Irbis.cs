@@ -1228,27 +1228,27 @@ namespace BriviRix
                         else
                             field.AddSubField('L', DateTime.Now.ToString("yyyyMMdd"));
                         field.SetSubField('E', date.ToString("yyyyMMdd"));
-                        bool isWritten = true;
+                        bool needWrite = true;
                         int attempt = 0;
                         // Up to three write attempts, with a reconnect after each failure.
-                        while (isWritten)
+                        while (needWrite)
                         {
                             if (attempt == 3)
                                 break;
                             try
                             {
                                 client.WriteRecord(reader, false, true);
-                                isWritten = false;
+                                needWrite = false;
                             }
                             catch
                             {
-                                isWritten = true;
+                                needWrite = true;
                                 client.Disconnect();
                                 Connect();
                             }
                             attempt++;
                         }
-                        return !isWritten;
+                        return !needWrite;
                     }
                 }
                 return false;

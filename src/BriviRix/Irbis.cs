@@ -1233,7 +1233,7 @@ namespace BriviRix
                         // Up to three write attempts, with a reconnect after each failure.
                         while (needWrite)
                         {
-                            if (attempt == 3)
+                            if (attempt == countTryGetRecord)
                                 break;
                             try
                             {

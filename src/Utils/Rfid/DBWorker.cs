@@ -382,10 +382,10 @@ namespace RfidStation.Utils.Rfid
 
         private void GetInfo(DbCommand dbCommand)
         {
-            string countName = (string)Application.Current.Resources["Loading"];
+            string loadingName = (string)Application.Current.Resources["Loading"];
             // Outside GetBooks mode, the lookup runs only while store.CheckName holds for the
             // Loading text and this id.
-            if (mode != DBWorkerModes.GetBooks && !store.CheckName(countName, dbCommand.Tag.Id)) return;
+            if (mode != DBWorkerModes.GetBooks && !store.CheckName(loadingName, dbCommand.Tag.Id)) return;
             DocInfo res = null;
             if (!string.IsNullOrEmpty(App.CurrentUser.Id))
             {

@@ -203,7 +203,7 @@ namespace RfidStation.Utils.Rfid
                     Rfidworker.reader.SetPower();
                 }
 
-                bool result1 = false;
+                bool resultSuccess = false;
 
                 // If the bit could not be set, check-in is not attempted.
                 if (!isEasSetted)
@@ -233,17 +233,17 @@ namespace RfidStation.Utils.Rfid
                             }
                         }
 
-                        result1 = res.Result;
+                        resultSuccess = res.Result;
                     }
                     catch
                     {
                         // Any exception from Checkin counts as a failed return.
-                        result1 = false;
+                        resultSuccess = false;
                     }
 
 
                     // Clears the bit again so a tag that was not checked in does not stay armed.
-                    if (!result1 && !Params.IsEasIgnore && !dbCommand.Tag.IsBarcode)
+                    if (!resultSuccess && !Params.IsEasIgnore && !dbCommand.Tag.IsBarcode)
                     {
                         for (int i = 0; i <= 2; i++)
                         {
@@ -254,7 +254,7 @@ namespace RfidStation.Utils.Rfid
                         }
                     }
 
-                    tag = store.SetReturn(dbCommand.Tag.Id, result1);
+                    tag = store.SetReturn(dbCommand.Tag.Id, resultSuccess);
                 }
             }
 

@@ -415,8 +415,8 @@ namespace RfidStation.Utils.Rfid
                         {
                             int year = Convert.ToInt32(res.Duedate.Substring(0, 4));
                             int month = Convert.ToInt32(res.Duedate.Substring(4, 2));
-                            int date = Convert.ToInt32(res.Duedate.Substring(6, 2));
-                            dbCommand.Tag.dateReturn = new DateTime(year, month, date);
+                            int day = Convert.ToInt32(res.Duedate.Substring(6, 2));
+                            dbCommand.Tag.dateReturn = new DateTime(year, month, day);
                         }
                         else
                             dbCommand.Tag.dateReturn = Convert.ToDateTime(res.Duedate);
@@ -473,9 +473,9 @@ namespace RfidStation.Utils.Rfid
                     {
                         int year = Convert.ToInt32(res.Duedate.Substring(0, 4));
                         int month = Convert.ToInt32(res.Duedate.Substring(4, 2));
-                        int date = Convert.ToInt32(res.Duedate.Substring(6, 2));
+                        int day = Convert.ToInt32(res.Duedate.Substring(6, 2));
                         dbCommand.Tag = store.SetInfo(dbCommand.Tag.Id, res.Title, st, res.Location, res.Inv,
-                        res.DocType, res.Owner, new DateTime(year, month, date), dbCommand.Tag.IsBarcode,res.NeedUnsetEas);
+                        res.DocType, res.Owner, new DateTime(year, month, day), dbCommand.Tag.IsBarcode,res.NeedUnsetEas);
                     }
                     else
                     {

@@ -36,8 +36,8 @@ namespace RfidStation.Utils
             var retry = _booksToReturn.Where(b => b.Value < 3).Select(b => b.Key).ToList();
             foreach (var s in retry)
             {
-                bool checkSumError;
-                _worker.Tagstore.SetSnDM(s, null, true, out checkSumError);
+                bool notFirstRead;
+                _worker.Tagstore.SetSnDM(s, null, true, out notFirstRead);
                 // The attempt is counted before the return starts, so an id at 2 gets its third
                 // and last try here.
                 ++_booksToReturn[s];

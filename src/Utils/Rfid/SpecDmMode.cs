@@ -36,21 +36,21 @@ namespace RfidStation.Utils.Rfid
 
             switch (enc)
             {
-                case byte.MinValue + 1:
+                case 1:
                     // BigInteger reads little-endian, so reversing the bytes treats the payload as
                     // big-endian: 01 00 gives 256. The zero byte added on top keeps the number
                     // unsigned, so FF gives 255.
                     return new BigInteger(innerData.Reverse().Concat(new byte[] { 0 }).ToArray()).ToString();
-                case byte.MinValue + 2:
+                case 2:
                     return BitConverter.ToString(innerData.ToArray()).Replace("-", string.Empty) ?? String.Empty;
-                case byte.MinValue + 3:
-                case byte.MinValue + 4:
-                case byte.MinValue + 5:
+                case 3:
+                case 4:
+                case 5:
                     // Encodings 3, 4 and 5 pack characters in 5, 6 and 7 bits.
                     return GetStringByBits(innerData, (byte)(enc + 2));
-                case byte.MinValue + 6:
+                case 6:
                     return BitConverter.ToString(innerData).Replace("-", string.Empty) ?? String.Empty;
-                case byte.MinValue + 7:
+                case 7:
                     return System.Text.Encoding.UTF8.GetString(innerData);
                 default:
                     return null;
@@ -118,13 +118,13 @@ namespace RfidStation.Utils.Rfid
 
             switch (encoding)
             {
-                case byte.MinValue + 1:
+                case 1:
                     return new BigInteger(dataSegment.ToArray().Reverse().Concat(new byte[] { 0 }).ToArray()).ToString();
-                case byte.MinValue + 2:
+                case 2:
                     return BitConverter.ToString(dataSegment.ToArray()).Replace("-", string.Empty) ?? String.Empty;
-                case byte.MinValue + 3:
-                case byte.MinValue + 4:
-                case byte.MinValue + 5:
+                case 3:
+                case 4:
+                case 5:
                     {
                         // This is the same packing rule as GetStringByBits, streamed bit by bit. x
                         // counts the bits still needed for the current character.
@@ -156,9 +156,9 @@ namespace RfidStation.Utils.Rfid
                         }
                         return result.ToString();
                     }
-                case byte.MinValue + 6:
+                case 6:
                     return BitConverter.ToString(dataSegment.ToArray()).Replace("-", string.Empty) ?? String.Empty;
-                case byte.MinValue + 7:
+                case 7:
                     return System.Text.Encoding.UTF8.GetString(dataSegment.ToArray());
                 default:
                     return string.Empty;

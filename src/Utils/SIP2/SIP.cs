@@ -81,17 +81,17 @@ namespace RfidStation.Utils.SIP2
             // empty list or an empty place skips the check.
             if (cmd.State == 3 && Params.AllowedPlaces != "" && cmd.BookPlace != "")
             {
-                bool f = false;
-                var ss = Params.AllowedPlaces.Split(';');
-                foreach (var s in ss)
+                bool isPlaceAllowed = false;
+                var places = Params.AllowedPlaces.Split(';');
+                foreach (var s in places)
                 {
                     if (s == cmd.BookPlace)
                     {
-                        f = true;
+                        isPlaceAllowed = true;
                         break;
                     }
                 }
-                if (!f)
+                if (!isPlaceAllowed)
                 {
                     cmd.State = -1;
                 }

@@ -238,8 +238,7 @@ namespace RfidStation.Utils.Rfid
         {
             lock (tags)
             {
-                var tag = tags[id];
-                return tag.HasDM;
+                return tags[id].HasDM;
             }
         }
 
@@ -304,8 +303,7 @@ namespace RfidStation.Utils.Rfid
                 {
                     if (tags[id].State == BookState.CheckOut)
                     {
-                        var ti = tags[id];
-                        result.Add(ti);
+                        result.Add(tags[id]);
                     }
                 }
             }
@@ -324,8 +322,7 @@ namespace RfidStation.Utils.Rfid
                 {
                     if (tags[id].State == BookState.Available)
                     {
-                        var ti = tags[id];
-                        result.Add(ti);
+                        result.Add(tags[id]);
                     }
                 }
             }

@@ -1152,12 +1152,12 @@ namespace RfidStation
                     {
                         App.CurrentUser.CardUid = userlabel;
                     }
-                    bool inBlackList = false;
+                    bool isPinOk = false;
                     // userName is still empty here unless the PIN window supplied one, in which
                     // case the library lookup is skipped.
                     if (userName == "")
                     {
-                        userName = BookOperations.GetUserName(userId, pinCode, out inBlackList, out category, out debt, out email, out hasOverdueBooks, out type);
+                        userName = BookOperations.GetUserName(userId, pinCode, out isPinOk, out category, out debt, out email, out hasOverdueBooks, out type);
                     }
 
                     if (!string.IsNullOrWhiteSpace(userName))

@@ -98,11 +98,11 @@ namespace RfidStation
             if (sender is Button)
             {
                 var s = (sender as Button).Content;
-                int a;
+                int digit;
 
                 // Only buttons whose caption parses as a number add to the PIN. Backspace and C
                 // have their own handlers.
-                if ((s is string) && (int.TryParse(s as string, out a)))
+                if ((s is string) && (int.TryParse(s as string, out digit)))
                 {
                     tbxPin.Text += s;
                 }

@@ -38,9 +38,9 @@ namespace RfidStation
 				// must exist before this page is created; if any step finds nothing, the handle is
 				// zero.
 				var hwnd = FindWindow(null, @"Login");
-				var hwnd2 = FindWindowEx(hwnd, IntPtr.Zero, @"Shell Embedding", null);
-				var hwnd3 = FindWindowEx(hwnd2, IntPtr.Zero, @"Shell DocObject View", null);
-				_hwndBrowser = FindWindowEx(hwnd3, IntPtr.Zero, @"Internet Explorer_Server", null);
+				var hwndShell = FindWindowEx(hwnd, IntPtr.Zero, @"Shell Embedding", null);
+				var hwndShellDoc = FindWindowEx(hwndShell, IntPtr.Zero, @"Shell DocObject View", null);
+				_hwndBrowser = FindWindowEx(hwndShellDoc, IntPtr.Zero, @"Internet Explorer_Server", null);
 			}
 		}
 

@@ -94,7 +94,7 @@ namespace RfidStation
 				{
 					// Sizes come from the current layout; UserControl_SizeChanged_1 reapplies them
 					// whenever the control is resized.
-					CarouselListItem cln = new CarouselListItem(item)
+					CarouselListItem carItem = new CarouselListItem(item)
 					{
 						HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
 						VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -103,7 +103,7 @@ namespace RfidStation
 						Background = new SolidColorBrush(new Color { R = 0, G = 32, B = 80, A = 100 })
 					};
 
-					_carItems[item] = cln;
+					_carItems[item] = carItem;
 				}
 
 				ScrollTo(Items[0]);
@@ -208,10 +208,10 @@ namespace RfidStation
 
 		private void UserControl_SizeChanged_1(object sender, SizeChangedEventArgs e)
 		{
-			foreach (CarouselListItem num in _carItems.Values)
+			foreach (CarouselListItem carItem in _carItems.Values)
 			{
-				num.Width = cdElement.ActualWidth;
-				num.Height = grd.ActualHeight;
+				carItem.Width = cdElement.ActualWidth;
+				carItem.Height = grd.ActualHeight;
 			}
 		}
 	}

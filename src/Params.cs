@@ -274,9 +274,9 @@ namespace RfidStation
                 // Twelve antennas, keys Ant1 to Ant12. Each slot is a flag: 1 only for exactly 1,
                 // so "2" or junk gives 0.
                 ShelfAnts = new int[12];
-                for (var kkk = 0; kkk < 12; kkk++)
+                for (var ant = 0; ant < 12; ant++)
                 {
-                    ShelfAnts[kkk] = int.TryParse(iniFile.Read("Ant" + (kkk + 1), "Shelf", "0"), out i) ? i == 1 ? 1 : 0 : 0;
+                    ShelfAnts[ant] = int.TryParse(iniFile.Read("Ant" + (ant + 1), "Shelf", "0"), out i) ? i == 1 ? 1 : 0 : 0;
                 }
 
                 // The second database mirrors the first with the same defaults. Again only the

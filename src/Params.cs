@@ -253,7 +253,7 @@ namespace RfidStation
                 Languages l;
                 // The name match is case-sensitive, so "ru" falls back to Ru. A numeric string is
                 // also accepted, even one no member defines.
-                StartLang = Enum.TryParse(iniFile.Read("StartLang", "Main", "Ru"), out l)?(Languages)l:Languages.Ru;
+                StartLang = Enum.TryParse(iniFile.Read("StartLang", "Main", "Ru"), out l)?l:Languages.Ru;
 
                 UseShelf = iniFile.Read("UseShelf", "Shelf") == "1";
                 UseShelfAfi = iniFile.Read("UseAfi", "Shelf") == "1";

@@ -74,10 +74,7 @@ namespace RfidStation
 			// Result is 171 characters plus "...", 174 in all.
 			if (d.Length > 174)
 			{
-				string str = d;
-				str = str.Remove(171);
-				str += "...";
-				shortDescription = str;
+				shortDescription = d.Remove(171) + "...";
 			}
 
 			txtTitle.Text = title;

@@ -253,7 +253,7 @@ namespace RfidStation
                 Languages l;
                 // The name match is case-sensitive, so "ru" falls back to Ru. A numeric string is
                 // also accepted, even one no member defines.
-                StartLang = Enum.TryParse(iniFile.Read("StartLang", "Main", "Ru"), out l)?(Languages)l:Languages.Ru;
+                StartLang = Enum.TryParse(iniFile.Read("StartLang", "Main", "Ru"), out l)?l:Languages.Ru;
 
                 UseShelf = iniFile.Read("UseShelf", "Shelf") == "1";
                 UseShelfAfi = iniFile.Read("UseAfi", "Shelf") == "1";
@@ -274,9 +274,9 @@ namespace RfidStation
                 // Twelve antennas, keys Ant1 to Ant12. Each slot is a flag: 1 only for exactly 1,
                 // so "2" or junk gives 0.
                 ShelfAnts = new int[12];
-                for (var kkk = 0; kkk < 12; kkk++)
+                for (var ant = 0; ant < 12; ant++)
                 {
-                    ShelfAnts[kkk] = int.TryParse(iniFile.Read("Ant" + (kkk + 1), "Shelf", "0"), out i) ? i == 1 ? 1 : 0 : 0;
+                    ShelfAnts[ant] = int.TryParse(iniFile.Read("Ant" + (ant + 1), "Shelf", "0"), out i) ? i == 1 ? 1 : 0 : 0;
                 }
 
                 // The second database mirrors the first with the same defaults. Again only the

@@ -114,13 +114,13 @@ namespace RfidStation
             }
 
             string userName;
-            bool isBlock;
-            string idRecord;
+            bool isPinOk;
+            string category;
             UserDebt debt;
-            string login;
-            bool isAllow;
-            DbType authType;
-            userName = BookOperations.GetUserName(userId, "", out isBlock, out idRecord, out debt, out login, out isAllow, out authType);
+            string email;
+            bool hasOverdueBooks;
+            DbType dbType;
+            userName = BookOperations.GetUserName(userId, "", out isPinOk, out category, out debt, out email, out hasOverdueBooks, out dbType);
             // Owners without a debt or a name are not cached, so each of their tags repeats the
             // lookup.
             if (debt == null || string.IsNullOrEmpty(userName))

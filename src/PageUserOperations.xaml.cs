@@ -143,14 +143,14 @@ namespace RfidStation
 			  || b.Status == BookState.CheckOut && operationType == Operations.Return)))
 				return;
 
-			int ff = 0;
+			int debt = 0;
 			if (operationType == Operations.Return)
 			{
-				ff = GetDebt();
+				debt = GetDebt();
 
-				if (ff > 0)
+				if (debt > 0)
 				{
-					string msg = (ff >= GlobalConfig.MaxFine ? GlobalConfig.UserMaxDebtMsg : GlobalConfig.UserDebtMsg).Replace("%sum%", ff.ToString());
+					string msg = (debt >= GlobalConfig.MaxFine ? GlobalConfig.UserMaxDebtMsg : GlobalConfig.UserDebtMsg).Replace("%sum%", debt.ToString());
 					new ShareResult(true, false, msg).Show();
 
 					// The return is blocked only when every checked-out item is at least one day
@@ -178,7 +178,7 @@ namespace RfidStation
 
 				case Operations.Return:
 					{
-						var nextPage = new PageUserOperReturnResult(parent, worker, ff > 0);
+						var nextPage = new PageUserOperReturnResult(parent, worker, debt > 0);
 						parent.frame.Content = nextPage;
 						break;
 					}
@@ -204,9 +204,9 @@ namespace RfidStation
 			// The sum is money, not days. Return dates on or before 1 January 1990 count as unset,
 			// and items that are not overdue add nothing. For example, items 3 and 5 days overdue
 			// at OneDayCost 10 give (3+5)*10 = 80, which is then capped at MaxFine.
-			int days = books.Where(book => book.Status == RfidStation.Utils.Enums.BookState.CheckOut).Select(book => book.DateReturn > new DateTime(1990, 1, 1) ? (int)(DateTime.Now - book.DateReturn).Days : 0).Where(days_ => days_ > 0).Sum() * GlobalConfig.OneDayCost;
+			int debt = books.Where(book => book.Status == RfidStation.Utils.Enums.BookState.CheckOut).Select(book => book.DateReturn > new DateTime(1990, 1, 1) ? (int)(DateTime.Now - book.DateReturn).Days : 0).Where(days => days > 0).Sum() * GlobalConfig.OneDayCost;
 
-			return days > GlobalConfig.MaxFine ? GlobalConfig.MaxFine : days;
+			return debt > GlobalConfig.MaxFine ? GlobalConfig.MaxFine : debt;
 		}
 
 		private void Page_Loaded(object sender, RoutedEventArgs e)

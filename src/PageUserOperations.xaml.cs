@@ -204,7 +204,7 @@ namespace RfidStation
 			// The sum is money, not days. Return dates on or before 1 January 1990 count as unset,
 			// and items that are not overdue add nothing. For example, items 3 and 5 days overdue
 			// at OneDayCost 10 give (3+5)*10 = 80, which is then capped at MaxFine.
-			int debt = books.Where(book => book.Status == RfidStation.Utils.Enums.BookState.CheckOut).Select(book => book.DateReturn > new DateTime(1990, 1, 1) ? (int)(DateTime.Now - book.DateReturn).Days : 0).Where(days => days > 0).Sum() * GlobalConfig.OneDayCost;
+			int debt = books.Where(book => book.Status == RfidStation.Utils.Enums.BookState.CheckOut).Select(book => book.DateReturn > new DateTime(1990, 1, 1) ? (DateTime.Now - book.DateReturn).Days : 0).Where(days => days > 0).Sum() * GlobalConfig.OneDayCost;
 
 			return debt > GlobalConfig.MaxFine ? GlobalConfig.MaxFine : debt;
 		}

@@ -13,7 +13,7 @@ namespace RfidStation
             {
                 imTheSuperStar = new ImTheSuperStar();
                 imTheSuperStar.Value = ((Book)dataItem).AvgRating;
-                imTheSuperStar.DataContext = (Book)dataItem;
+                imTheSuperStar.DataContext = dataItem;
                 System.Windows.Data.Binding valueBinding = new System.Windows.Data.Binding("AvgRating");
                 valueBinding.Mode = System.Windows.Data.BindingMode.TwoWay;
                 imTheSuperStar.SetBinding(ImTheSuperStar.ValueProperty, valueBinding);

@@ -178,7 +178,7 @@ namespace RfidStation
         private void BtnReceipt_Click(object sender, RoutedEventArgs e)
         {
             parent.UpdateUserSession();
-            var wndPrint = new PrintOperPage(books, "", "", parent, true);
+            new PrintOperPage(books, "", "", parent, true);
         }
     }
 

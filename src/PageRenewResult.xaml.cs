@@ -143,7 +143,7 @@ namespace RfidStation
         private void BtnReceipt_Click(object sender, RoutedEventArgs e)
         {
             parent.UpdateUserSession();
-            var printPage = new PrintOperPage(renewedBooks, App.CurrentUser.UserName, App.CurrentUser.Id, parent, false, true);
+            new PrintOperPage(renewedBooks, App.CurrentUser.UserName, App.CurrentUser.Id, parent, false, true);
         }
         
         private List<Book> renewBooks = new List<Book>();

@@ -190,7 +190,7 @@ namespace RfidStation
 
 			parent.UpdateUserSession();
 			//грузим страницу с выдачей чеков
-			var PrintPage = new PrintOperPage(books, App.CurrentUser.UserName , App.CurrentUser.Id, parent, isReturn: true);
+			new PrintOperPage(books, App.CurrentUser.UserName , App.CurrentUser.Id, parent, isReturn: true);
 		}
 	}
 }

@@ -145,8 +145,7 @@ namespace RfidStation
                         // only when there is something to log.
                         if (App.CurrentUser.SqlId == 0)
                         {
-                            int sqlUserId = MainWindow.TelriRiaDb.GetUserId(App.CurrentUser.Id);
-                            App.CurrentUser.SqlId = sqlUserId;
+                            App.CurrentUser.SqlId = MainWindow.TelriRiaDb.GetUserId(App.CurrentUser.Id);
                         }
                     }
 
@@ -222,7 +221,7 @@ namespace RfidStation
         private void BtnReceipt_Click(object sender, RoutedEventArgs e)
         {
             parent.UpdateUserSession();
-            var wndPrint = new PrintOperPage(books, App.CurrentUser.UserName, App.CurrentUser.Id, parent, false);
+            new PrintOperPage(books, App.CurrentUser.UserName, App.CurrentUser.Id, parent, false);
         }
 
         private void BtnShare_Click(object sender, RoutedEventArgs e)

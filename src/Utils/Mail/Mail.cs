@@ -198,24 +198,24 @@ namespace RfidStation.Utils.Mail
         /// </summary>
         void Work()
         {
-            foreach (Mail error in _mailsToSend)
+            foreach (Mail mail in _mailsToSend)
             {
                 try
                 {
-                    if (!SendMail(error))
+                    if (!SendMail(mail))
                     {
                         try
                         {
-                            if(!_countTrys.ContainsKey(error))
-                                _countTrys[error] = 0;
-                            _countTrys[error]++;
-                            if (_countTrys[error] <= 5)
+                            if(!_countTrys.ContainsKey(mail))
+                                _countTrys[mail] = 0;
+                            _countTrys[mail]++;
+                            if (_countTrys[mail] <= 5)
                             {
-                                _mailsToSend.Push(error);
+                                _mailsToSend.Push(mail);
                             }
                             else
                             {
-                                _countTrys.Remove(error);
+                                _countTrys.Remove(mail);
                             }
                         }
                         catch

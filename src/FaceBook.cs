@@ -218,20 +218,20 @@ namespace RfidStation
             {
                 using var response = PostRequest(reqStr, postUrl);
                 if (response == null) return false;
-                var user = new Response();
+                var result = new Response();
                 try
                 {
                     var responseStream = response.GetResponseStream();
-                    var jsonSer = new DataContractJsonSerializer(user.GetType());
+                    var jsonSer = new DataContractJsonSerializer(result.GetType());
                     if (responseStream != null)
-                        user = (Response) jsonSer.ReadObject(responseStream);
+                        result = (Response) jsonSer.ReadObject(responseStream);
                 }
                 catch
                 {
-                    user = null;
+                    result = null;
                 }
                 // A response that fails to parse as Response counts as a failed post.
-                return user != null;
+                return result != null;
             }
             catch {
                 //ignore

@@ -59,7 +59,7 @@ namespace RfidStation
             return (HttpWebResponse)request.GetResponse();
         }
 
-        private WindowLogin _wndAwesominum;
+        private WindowLogin _wndAwesomium;
         private WindowLoginIE _wndInternetExplorer;
         /// <summary>
         /// Конструктор по умолчанию
@@ -96,7 +96,7 @@ namespace RfidStation
                 _wndInternetExplorer = new WindowLoginIE();
                 _wndInternetExplorer.web.Navigating += web_Navigating;
                 // Any close, success or refusal, hides the splash on the parent.
-                _wndInternetExplorer.Closing += WndAwesominumClosing;
+                _wndInternetExplorer.Closing += WndAwesomiumClosing;
                 _wndInternetExplorer.web.Source = new Uri(string.Format(AuthorizeUrl, _appId, "email,user_birthday,user_friends,publish_actions,public_profile"));
                 _wndInternetExplorer.Topmost = true;
                 _wndInternetExplorer.Show();
@@ -108,7 +108,7 @@ namespace RfidStation
             }
         }
 
-        private void WndAwesominumClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void WndAwesomiumClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             parent.brdSplash.Visibility = Visibility.Collapsed;
         }

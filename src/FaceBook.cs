@@ -59,7 +59,7 @@ namespace RfidStation
             return (HttpWebResponse)request.GetResponse();
         }
 
-        private WindowLogin _wndAwesominum;
+        private WindowLogin _wndAwesomium;
         private WindowLoginIE _wndInternetExplorer;
         /// <summary>
         /// Конструктор по умолчанию
@@ -96,7 +96,7 @@ namespace RfidStation
                 _wndInternetExplorer = new WindowLoginIE();
                 _wndInternetExplorer.web.Navigating += web_Navigating;
                 // Any close, success or refusal, hides the splash on the parent.
-                _wndInternetExplorer.Closing += WndAwesominumClosing;
+                _wndInternetExplorer.Closing += WndAwesomiumClosing;
                 _wndInternetExplorer.web.Source = new Uri(string.Format(AuthorizeUrl, _appId, "email,user_birthday,user_friends,publish_actions,public_profile"));
                 _wndInternetExplorer.Topmost = true;
                 _wndInternetExplorer.Show();
@@ -108,7 +108,7 @@ namespace RfidStation
             }
         }
 
-        private void WndAwesominumClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void WndAwesomiumClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             parent.brdSplash.Visibility = Visibility.Collapsed;
         }
@@ -218,20 +218,20 @@ namespace RfidStation
             {
                 using var response = PostRequest(reqStr, postUrl);
                 if (response == null) return false;
-                var user = new Response();
+                var result = new Response();
                 try
                 {
                     var responseStream = response.GetResponseStream();
-                    var jsonSer = new DataContractJsonSerializer(user.GetType());
+                    var jsonSer = new DataContractJsonSerializer(result.GetType());
                     if (responseStream != null)
-                        user = (Response) jsonSer.ReadObject(responseStream);
+                        result = (Response) jsonSer.ReadObject(responseStream);
                 }
                 catch
                 {
-                    user = null;
+                    result = null;
                 }
                 // A response that fails to parse as Response counts as a failed post.
-                return user != null;
+                return result != null;
             }
             catch {
                 //ignore

@@ -80,7 +80,7 @@ CREATE TABLE lib_SmartShelfBooks (
 )
 GO
 
--- Added for lib_EventAdd: the error events of stations (ErrorEvents) and shelves (Events).
+-- The error events of stations (ErrorEvents) and shelves (Events), written by lib_EventAdd.
 CREATE TABLE lib_Events (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Serial varchar(50) NOT NULL,
@@ -91,7 +91,7 @@ CREATE TABLE lib_Events (
 )
 GO
 
--- Added for lib_StatAdd: the statistics of stations (StatEvents) and shelves (Events).
+-- The statistics of stations (StatEvents) and shelves (Events), written by lib_StatAdd.
 CREATE TABLE lib_Stats (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Serial varchar(50) NOT NULL,
@@ -103,7 +103,7 @@ CREATE TABLE lib_Stats (
 )
 GO
 
--- Added for lib_SelfStation_Log: the take (OperationId 0) and return (1) operations.
+-- The take (OperationId 0) and return (1) operations, written by lib_SelfStation_Log.
 CREATE TABLE lib_SelfStationLog (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Serial varchar(30) NOT NULL,

@@ -30,14 +30,12 @@ namespace SmartShelf
                 return null;
             try
             {
-                var el = new TakesInfo()
+                return new TakesInfo()
                 {
                     BookId = arr[0],
                     TakesCount = int.Parse(arr[1]),
                     DateLastRead = DateTime.Parse(arr[2])
                 };
-
-                return el;
             }
             catch
             {

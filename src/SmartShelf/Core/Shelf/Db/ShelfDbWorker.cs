@@ -142,8 +142,7 @@ namespace SmartShelf.Core.Shelf.Db
 			eventHolder.Add(Events.BookReturnOk, dbCommand.Tag.DM);
 			// The store is updated and ReturnedBook raised only after the catalogue confirms the
 			// check-in.
-			var t=store.SetReturn(dbCommand.Tag.SN);
-			OnBookReturned(t);
+			OnBookReturned(store.SetReturn(dbCommand.Tag.SN));
 		}
 
 		void GetInfo(ShelfDbCommand dbCommand)

@@ -262,8 +262,7 @@ namespace SmartShelf.Core.Shelf.Rfid
 			{
 				try
 				{
-					var st = Reconnect();
-					if (!st)
+					if (!Reconnect())
 					{
 						Thread.Sleep(1000);
 						continue;

@@ -279,20 +279,20 @@ namespace SmartShelf.Core.Shelf
         /// </summary>
         public List<ShelfTagInfo> SetNotReaded()
         {
-            var temp = new List<ShelfTagInfo>();
+            var resetTags = new List<ShelfTagInfo>();
             lock (tags)
             {
                 try
                 {
-                    var ids = tags.Values.ToList();
-                    for (int i = 0; i < ids.Count; i++)
+                    var snapshot = tags.Values.ToList();
+                    for (int i = 0; i < snapshot.Count; i++)
                     {
-                        var el = tags[ids[i].SN];
+                        var el = tags[snapshot[i].SN];
                         if ((DateTime.Now - el.LastRead).TotalMinutes >= RfidStation.Params.MinutesToResetTakesCounter)
                         {
                             if (el.CountTakes != 0)
                             {
-                                temp.Add(new ShelfTagInfo()
+                                resetTags.Add(new ShelfTagInfo()
                                 {
                                     DM = el.DM,
                                     SN = el.SN
@@ -301,14 +301,14 @@ namespace SmartShelf.Core.Shelf
                             }
                         }
                         el.countNotReaded++;
-                        tags[ids[i].SN] = el;
+                        tags[snapshot[i].SN] = el;
                     }
-                    return temp;
+                    return resetTags;
                 }
                 catch (Exception exc)
                 {
                     Console.Write(exc.Message);
-                    return temp;
+                    return resetTags;
                 }
             }
         }

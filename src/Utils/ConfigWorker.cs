@@ -244,13 +244,13 @@ namespace RfidStation.Utils
                     }
                 }
                 //Добавим серийник.
-                SqlCommand cmd2 = new SqlCommand();
-                cmd2.Connection = _db;
-                cmd2.CommandType = CommandType.StoredProcedure;
-                cmd2.CommandText = "lib_SerialAdd";
-                cmd2.Parameters.Add("@Serial", SqlDbType.VarChar).Value = Params.Sn;
-                cmd2.Parameters.Add("@ModuleID", SqlDbType.Int).Value = 2;
-                using (SqlDataReader rdr = cmd2.ExecuteReader())
+                SqlCommand addSerialCmd = new SqlCommand();
+                addSerialCmd.Connection = _db;
+                addSerialCmd.CommandType = CommandType.StoredProcedure;
+                addSerialCmd.CommandText = "lib_SerialAdd";
+                addSerialCmd.Parameters.Add("@Serial", SqlDbType.VarChar).Value = Params.Sn;
+                addSerialCmd.Parameters.Add("@ModuleID", SqlDbType.Int).Value = 2;
+                using (SqlDataReader rdr = addSerialCmd.ExecuteReader())
                 {
                     if (rdr.HasRows)
                     {
@@ -261,9 +261,9 @@ namespace RfidStation.Utils
                 // задаём описание устройству
                 if (_serialId > -1)
                 {
-                    SqlCommand cmd3 = new SqlCommand("Update lib_Serials set Caption = 'Станция книговыдачи' where ID = @serialId", _db);
-                    cmd3.Parameters.Add("@serialId", SqlDbType.Int).Value = _serialId;
-                    cmd3.ExecuteNonQuery();
+                    SqlCommand captionCmd = new SqlCommand("Update lib_Serials set Caption = 'Станция книговыдачи' where ID = @serialId", _db);
+                    captionCmd.Parameters.Add("@serialId", SqlDbType.Int).Value = _serialId;
+                    captionCmd.ExecuteNonQuery();
                 }
                 // The caption update runs only when an id was obtained.
                 return true;
@@ -292,13 +292,13 @@ namespace RfidStation.Utils
                     }
                 }
                 //Добавим серийник.
-                SqlCommand cmd2 = new SqlCommand();
-                cmd2.Connection = _db;
-                cmd2.CommandType = CommandType.StoredProcedure;
-                cmd2.CommandText = "lib_SerialAdd";
-                cmd2.Parameters.Add("@Serial", SqlDbType.VarChar).Value = Params.ShelfSn;
-                cmd2.Parameters.Add("@ModuleID", SqlDbType.Int).Value = 3;
-                using (SqlDataReader rdr = cmd2.ExecuteReader())
+                SqlCommand addSerialCmd = new SqlCommand();
+                addSerialCmd.Connection = _db;
+                addSerialCmd.CommandType = CommandType.StoredProcedure;
+                addSerialCmd.CommandText = "lib_SerialAdd";
+                addSerialCmd.Parameters.Add("@Serial", SqlDbType.VarChar).Value = Params.ShelfSn;
+                addSerialCmd.Parameters.Add("@ModuleID", SqlDbType.Int).Value = 3;
+                using (SqlDataReader rdr = addSerialCmd.ExecuteReader())
                 {
                     if (rdr.HasRows)
                     {
@@ -309,9 +309,9 @@ namespace RfidStation.Utils
                 // задаём описание устройству
                 if (_shelfSerial > -1)
                 {
-                    SqlCommand cmd3 = new SqlCommand("Update lib_Serials set Caption = 'Умный стеллаж' where ID = @serialId", _db);
-                    cmd3.Parameters.Add("@serialId", SqlDbType.Int).Value = _shelfSerial;
-                    cmd3.ExecuteNonQuery();
+                    SqlCommand captionCmd = new SqlCommand("Update lib_Serials set Caption = 'Умный стеллаж' where ID = @serialId", _db);
+                    captionCmd.Parameters.Add("@serialId", SqlDbType.Int).Value = _shelfSerial;
+                    captionCmd.ExecuteNonQuery();
                 }
                 return true;
             }

@@ -61,10 +61,10 @@ namespace RfidStation.Utils
         /// List order is ignored; only the same set of section, key and value triples counts as
         /// equal.
         /// </summary>
-        private bool IsEquals(List<Config> dic1, List<Config> dic2)
+        private bool IsEquals(List<Config> list1, List<Config> list2)
         {
-            return dic1 != null && dic2 != null &&
-                    dic1.Count == dic2.Count && !dic1.Except(dic2).Any();
+            return list1 != null && list2 != null &&
+                    list1.Count == list2.Count && !list1.Except(list2).Any();
         }
    
         private void _bwCheckData_DoWork(object sender, DoWorkEventArgs e)

@@ -62,10 +62,10 @@ namespace RfidStation.Utils
         /// While _value is null this returns false, so the first successful load always reaches the
         /// callback. Banner equality ignores the image bytes.
         /// </summary>
-        private bool IsEquals(List<Banner> dic1, List<Banner> dic2)
+        private bool IsEquals(List<Banner> list1, List<Banner> list2)
         {
-            return dic1 != null && dic2 != null &&
-                    dic1.Count == dic2.Count && !dic1.Except(dic2).Any();
+            return list1 != null && list2 != null &&
+                    list1.Count == list2.Count && !list1.Except(list2).Any();
         }
 
         private void _bwCheckData_DoWork(object sender, DoWorkEventArgs e)
